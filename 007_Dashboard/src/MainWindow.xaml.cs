@@ -135,7 +135,7 @@ namespace Dashboard
             LinkToHPSupport();
             Activated += MainWindow_Activated;
 
-            RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\HP\\VALVARA Accelerator\\GPU Switcher");
+            RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator\\GPU Switcher");
             // Clears the GPU list left from a previous session, so GASendGraphcisSwitcherView
             // reports "None" until the switcher writes a fresh value.
             if (myKey_Switch.GetValue("gpusName") != null)
@@ -1555,7 +1555,7 @@ namespace Dashboard
         private void GASendGraphcisSwitcherView()
         {
             #region Send GPU Info.
-            RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\HP\\VALVARA Accelerator\\GPU Switcher");
+            RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator\\GPU Switcher");
 
             GAUtil.SetCustomDimension(2 /*GPU name1*/, "None");
             GAUtil.SetCustomDimension(3 /*GPU name2*/, "None");

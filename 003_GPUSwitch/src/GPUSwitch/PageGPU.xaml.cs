@@ -532,9 +532,9 @@ namespace GPUSwitch
                 }
             }
 
-            // The first device whose State contains "DN_HAS_PROBLEM@" is reported; "0" is sent
-            // when none has a problem.
-            var errGPU = gpuDevices.FirstOrDefault(x => x.State.Contains("DN_HAS_PROBLEM@"));
+            // The first device whose State (the text before "@code") contains "DN_HAS_PROBLEM" is
+            // reported; "0" is sent when none has a problem.
+            var errGPU = gpuDevices.FirstOrDefault(x => x.State.Contains("DN_HAS_PROBLEM"));
             if (errGPU != null)
             {
                 this.Dispatcher.BeginInvoke(GpuErrorNotify, new string[] { errGPU.ProblemCode.ToString(), null });

@@ -22,11 +22,11 @@ namespace GPUSwitch.Managers
         {
             get
             {
-                // The path is resolved once and cached; if the OS bitness is neither x32 nor x64
+                // The path is resolved once and cached; if the OS bitness is neither x86 nor x64
                 // it stays empty and is re-checked on every access.
                 if (_regSoftwarePath == string.Empty)
                 {
-                    if (MachineManager.OSBit == MachineManager.OSBits.x32)
+                    if (MachineManager.OSBit == MachineManager.OSBits.x86)
                     {
                         _regSoftwarePath = @"SOFTWARE\IXVEVO\Shiva";
                     }

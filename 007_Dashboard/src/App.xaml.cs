@@ -1,0 +1,6 @@
+namespace Dashboard
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
