@@ -2,7 +2,8 @@
 // one text file, named by the HPSA_UPDATES_FILE environment variable (default: HPSAUpdates.txt in
 // the temp folder): the first line is the date of the last analysis (empty: never ran), each
 // further line one pending update, its fields separated by tabs in the order
-// UpdateId, Importance, PackageTitle, PackageVersion, PackageDescription, PackageSize, SoftwareId, InstallerCode.
+// UpdateId, Importance, PackageTitle, PackageVersion, PackageDescription, PackageSize, SoftwareId, InstallerCode,
+// and a ninth field "fail" for an update whose installation fails (ApplyUpdates leaves it pending).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,12 +62,13 @@ namespace HP.SupportAssistant
         }
 
         /// <summary>
-        /// Installs (removes from the pending list) the updates named; true when each was pending.
+        /// Installs (removes from the pending list) the updates named, except those marked "fail";
+        /// true when each was pending and installed.
         /// </summary>
         public bool ApplyUpdates(string[] updateIds)
         {
             List<string> lines = ReadLines();
-            List<string> kept = lines.Skip(1).Where(line => !updateIds.Contains(line.Split('\t')[0])).ToList();
+            List<string> kept = lines.Skip(1).Where(line => !updateIds.Contains(line.Split('\t')[0]) || line.Split('\t').ElementAtOrDefault(8) == "fail").ToList();
             int applied = lines.Count - 1 - kept.Count;
             File.WriteAllLines(FilePath, new[] { lines[0] }.Concat(kept));
             return applied == updateIds.Length;

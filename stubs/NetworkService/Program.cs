@@ -81,6 +81,15 @@ namespace NetworkService
             foreach (Process process in Process.GetProcesses())
             {
                 string path = "";
+                string processName;
+                try
+                {
+                    processName = process.ProcessName;
+                }
+                catch (InvalidOperationException)
+                {
+                    continue;
+                }
                 try
                 {
                     path = process.MainModule.FileName;
@@ -91,7 +100,7 @@ namespace NetworkService
                 ulong order = (ulong)process.Id;
                 byte[] record = new byte[648];
                 Encoding.Unicode.GetBytes(path.Length > 259 ? path.Substring(0, 259) : path).CopyTo(record, 0);
-                string name = process.ProcessName.Length > 51 ? process.ProcessName.Substring(0, 51) : process.ProcessName;
+                string name = processName.Length > 51 ? processName.Substring(0, 51) : processName;
                 Encoding.Unicode.GetBytes(name).CopyTo(record, 520);
                 lock (priorities)
                 {

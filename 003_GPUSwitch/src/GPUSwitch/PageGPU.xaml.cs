@@ -242,6 +242,7 @@ namespace GPUSwitch
             // used for it.
             notifyIcon1.Icon = new System.Drawing.Icon(Application.GetResourceStream(new Uri("pack://application:,,,/GPUSwitch;component/images/hpomen.ico", UriKind.Absolute)).Stream);
             notifyIcon1.ContextMenu = contextMenu1;
+            TranslationManager.Lang = System.Globalization.CultureInfo.CurrentUICulture.Name;
             notifyIcon1.Text = TranslationManager.GetString(Strings.APP_NAME);
             notifyIcon1.Visible = true;
             notifyIcon1.DoubleClick += new EventHandler(notifyIcon1_DoubleClick);
