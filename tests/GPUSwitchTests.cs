@@ -1,8 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using GPUSwitch;
 using GPUSwitch.Managers;
+using Mellaza.Managers;
 using Xunit;
 
 namespace Tests
@@ -62,9 +66,11 @@ namespace Tests
         [Fact]
         public void SwitchGPUSendsTheSwitchListAndEnablesTheChosenAdapter()
         {
-            using (var table = new DeviceTable(@"U:Intel(R) UHD Graphics:Bus 0:CM_PROB_DISABLED:ACPI\0", @"D:NVIDIA GeForce RTX 2070:Bus 1:CM_PROB_DISABLED:PCI\1"))
+            using (var table = new DeviceTable(@"U:Intel(R) UHD Graphics:Bus 0:CM_PROB_DISABLED:ACPI\0", @"D:NVIDIA GeForce RTX 2070:Bus 1:CM_PROB_DISABLED:PCI\1", @"E:AMD Radeon RX Vega:Bus 61:CM_PROB_DISABLED:PCI\VEN_8086&DEV_15DA_0A66\5"))
             using (var pipe = new TestPipe())
             {
+                Assert.False(new AboutThisValvaraPipeClient1(pipe.Path).SwitchGPU("NVIDIA GeForce RTX 2070"));
+
                 var client = new AboutThisValvaraPipeClient1(pipe.Path);
                 TestPipe.Connect(client);
 
@@ -73,8 +79,73 @@ namespace Tests
                 int commandId;
                 byte[] data = pipe.ReadPacket(out commandId);
                 Assert.Equal(177, commandId);
-                Assert.Equal("U:1|D:2|D:1|", Encoding.ASCII.GetString(data));
+                Assert.Equal("U:1|D:2|E:2|D:1|E:1|", Encoding.ASCII.GetString(data));
                 Assert.Equal(@"D:NVIDIA GeForce RTX 2070:Bus 1:DN_STARTED:PCI\1", table.Records[1]);
+            }
+        }
+
+        [Fact]
+        public void UpdateListsSkipAnSPWithoutIdAndReadAsEmptyWhenMissingOrCutShort()
+        {
+            Assert.Empty(ConfigManager.CrucialUpdateNeedList);
+
+            string list = AppDomain.CurrentDomain.BaseDirectory + @"Data\ValvaraByHP.xml";
+            Directory.CreateDirectory(Path.GetDirectoryName(list));
+            try
+            {
+                File.WriteAllText(list, "<SP Id=\"7\"/><SP/>");
+                Assert.Equal("7", ConfigManager.SoftPaqCurrentVersion);
+                File.WriteAllText(list, "<SP Id=\"7\"/><SP Id=\"8\"");
+                Assert.Equal("", ConfigManager.SoftPaqCurrentVersion);
+            }
+            finally
+            {
+                File.Delete(list);
+            }
+        }
+
+        [Fact]
+        public void TranslationManagerLoadsTheChosenLanguage()
+        {
+            string file = AppDomain.CurrentDomain.BaseDirectory + @"Strings\de-DE.ini";
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "ITEM1=Grafik\r\n");
+            try
+            {
+                TranslationManager.Lang = "de-DE";
+                Assert.Equal("Grafik", TranslationManager.GetString(Strings.APP_NAME));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void LogManagerGoesOnWhenItsFileCannotBeOpened()
+        {
+            LogsWhenTheFileCannotBeOpened(typeof(AboutThisValvaraPipeClient1));
+        }
+
+        /// <summary>
+        /// Puts a folder where the assembly's LogManager writes its file, then logs from this thread and another.
+        /// </summary>
+        internal static void LogsWhenTheFileCannotBeOpened(Type inAssembly)
+        {
+            Type logManager = inAssembly.Assembly.GetType("Mellaza.Managers.LogManager");
+            string path = (string)logManager.GetField("FilePathName", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            MethodInfo logMsg = logManager.GetMethod("LogMsg");
+            object[] args = { Enum.Parse(logManager.GetNestedType("E_LEVEL"), "NORMAL"), "message" };
+            File.Delete(path);
+            Directory.CreateDirectory(path);
+            try
+            {
+                logMsg.Invoke(null, args);
+                Assert.True(Task.Run(() => logMsg.Invoke(null, args)).Wait(10000), "the log stayed locked");
+            }
+            finally
+            {
+                Directory.Delete(path);
             }
         }
     }

@@ -24,6 +24,12 @@ namespace Tests
         }
 
         [Fact]
+        public void LogManagerGoesOnWhenItsFileCannotBeOpened()
+        {
+            GPUSwitchTests.LogsWhenTheFileCannotBeOpened(typeof(GpuSwitchBG.GPU));
+        }
+
+        [Fact]
         public void LaunchWhenConnectedIsReadFromWhereThePageStoresIt()
         {
             GPUSwitch.Managers.ConfigManager.LaunchWhenConnectedSetting = "1";

@@ -177,8 +177,8 @@ namespace DorleTro
                     for (int i = 0; i < updatesList.Count; i++)
                     {
                         // The match is a substring test on the trimmed, upper-cased title, so any
-                        // casing counts. A null title throws here; the outer catch logs it and the
-                        // run ends.
+                        // casing counts. A null title throws here; the outer catch reports it and
+                        // the run ends.
                         bool iCompVal = updatesList[i].PackageTitle.Trim().ToUpper().Contains("VALVARA ACCELERATOR");
                         Logger(string.Format("{0}:updatesList[i].PackageTitle.Trim():{1}:iCompVal:{2}", MethodBase.GetCurrentMethod().Name, updatesList[i].PackageTitle.Trim(), iCompVal));
                         if (iCompVal)
@@ -285,10 +285,9 @@ namespace DorleTro
                         }
                         catch (Exception myEx)
                         {
-                            // An exception from ApplyUpdates is only logged. No 110 report is
-                            // sent, so ErrorFlag stays false and the completion handler relaunches
-                            // as on success.
+                            // An exception from ApplyUpdates is reported as a failed apply.
                             Logger(string.Format("{0}:updaetsAPI.ApplyUpdates(UpdateListUpdateIds) - exception {1}", MethodBase.GetCurrentMethod().Name, myEx.Message));
+                            backgroundWorker.ReportProgress(110);
                         }
 
                         //report percent for prgress bar
@@ -357,9 +356,10 @@ namespace DorleTro
             }
             catch (Exception myEx)
             {
-                // Every failure in the run ends here, so DoWork never throws and the completion
-                // handler receives no error.
+                // Every failure in the run ends here, so DoWork never throws; it is reported as a
+                // failed update.
                 Logger(string.Format("{0}:Exception:{1}", MethodBase.GetCurrentMethod().Name, myEx.Message));
+                backgroundWorker.ReportProgress(110);
             }
 
             Logger(string.Format("{0}: end", MethodBase.GetCurrentMethod().Name));
@@ -424,34 +424,42 @@ namespace DorleTro
         {
             Logger(string.Format("{0}: start", MethodBase.GetCurrentMethod().Name));
 
-            Logger(string.Format("{0} updatesAPI", MethodBase.GetCurrentMethod().Name));
-            AppUpdates updatesAPI = new AppUpdates();
-            Logger(string.Format("{0} updatesAPI", MethodBase.GetCurrentMethod().Name));
-            // This runs on the UI thread after the install. Matching packages that are still
-            // pending are added to the static totals, which pick the analytics label below.
-            List<HPSAUpdate> updatesListforComplete = updatesAPI.GetUpdatesList(null, null);
-
-            for (int i = 0; i < updatesListforComplete.Count; i++)
+            try
             {
-                bool iCompVal = updatesListforComplete[i].PackageTitle.Trim().ToUpper().Contains("VALVARA ACCELERATOR");
-                Logger(string.Format("{0}:updatesListforComplete[i].PackageTitle.Trim():{1}:iCompVal:{2}", MethodBase.GetCurrentMethod().Name, updatesListforComplete[i].PackageTitle.Trim(), iCompVal));
-                if (iCompVal)
+                Logger(string.Format("{0} updatesAPI", MethodBase.GetCurrentMethod().Name));
+                AppUpdates updatesAPI = new AppUpdates();
+                Logger(string.Format("{0} updatesAPI", MethodBase.GetCurrentMethod().Name));
+                // This runs on the UI thread after the install. Matching packages that are still
+                // pending are added to the static totals, which pick the analytics label below.
+                List<HPSAUpdate> updatesListforComplete = updatesAPI.GetUpdatesList(null, null);
+
+                for (int i = 0; i < updatesListforComplete.Count; i++)
                 {
-                    if (updatesListforComplete[i].Importance == 0)
+                    bool iCompVal = updatesListforComplete[i].PackageTitle.Trim().ToUpper().Contains("VALVARA ACCELERATOR");
+                    Logger(string.Format("{0}:updatesListforComplete[i].PackageTitle.Trim():{1}:iCompVal:{2}", MethodBase.GetCurrentMethod().Name, updatesListforComplete[i].PackageTitle.Trim(), iCompVal));
+                    if (iCompVal)
                     {
-                        iCriticalUpdateNumber = iCriticalUpdateNumber + 1;
+                        if (updatesListforComplete[i].Importance == 0)
+                        {
+                            iCriticalUpdateNumber = iCriticalUpdateNumber + 1;
+                        }
+                        else if (updatesListforComplete[i].Importance == 1)
+                        {
+                            iRecommendedUpdateNumber = iRecommendedUpdateNumber + 1;
+                        }
+                        else if (updatesListforComplete[i].Importance == 2)
+                        {
+                            iOptionalUpdateNumber = iOptionalUpdateNumber + 1;
+                        }
+                        strPackageVersion = updatesListforComplete[i].PackageVersion;
+                        Logger(string.Format("Package Title:{0} Version:{1} UpdateId:{2} Importance:{3}", updatesListforComplete[i].PackageTitle, updatesListforComplete[i].PackageVersion, updatesListforComplete[i].UpdateId, updatesListforComplete[i].Importance));
                     }
-                    else if (updatesListforComplete[i].Importance == 1)
-                    {
-                        iRecommendedUpdateNumber = iRecommendedUpdateNumber + 1;
-                    }
-                    else if (updatesListforComplete[i].Importance == 2)
-                    {
-                        iOptionalUpdateNumber = iOptionalUpdateNumber + 1;
-                    }
-                    strPackageVersion = updatesListforComplete[i].PackageVersion;
-                    Logger(string.Format("Package Title:{0} Version:{1} UpdateId:{2} Importance:{3}", updatesListforComplete[i].PackageTitle, updatesListforComplete[i].PackageVersion, updatesListforComplete[i].UpdateId, updatesListforComplete[i].Importance));
                 }
+            }
+            catch (Exception myEx)
+            {
+                // A failed recount leaves the totals as they are; ErrorFlag still decides below.
+                Logger(string.Format("{0}:Exception:{1}", MethodBase.GetCurrentMethod().Name, myEx.Message));
             }
 
             // clear the update reg 

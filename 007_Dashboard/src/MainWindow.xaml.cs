@@ -317,6 +317,8 @@ namespace Dashboard
                             int iDayofYear = 365 - dt.DayOfYear;
                             iPreviousAnalysisDay = dtNow.DayOfYear + iDayofYear;
                             Logger(string.Format("{3}:dt.Year < dtNow.Year (365-{0})+{1}:{2}", dt.DayOfYear, dtNow.DayOfYear, iPreviousAnalysisDay, MethodInfo.GetCurrentMethod().Name));
+                            // The same 7-day rule as below.
+                            bStartHPSAAnalysis = iPreviousAnalysisDay > 7;
                         }
                     }
                     else
@@ -459,7 +461,7 @@ namespace Dashboard
                 Logger(string.Format("{0}:deviceList.Count:{1}", MethodInfo.GetCurrentMethod().Name, deviceList.Count));
                 List<HP.SupportAssistant.HPSAUpdate> updatesList;
                 updatesList = updateAPI.GetUpdatesList(null, null);
-                Logger(string.Format("{0}:updatesList.Count:{1}", MethodInfo.GetCurrentMethod().Name, updatesList.Count));
+                Logger(string.Format("{0}:updatesList.Count:{1}", MethodInfo.GetCurrentMethod().Name, updatesList?.Count));
 
                 if (updatesList != null)
                 {
@@ -482,6 +484,7 @@ namespace Dashboard
                         Logger(string.Format("{0}:Found VALVARA Accelerator iTemCnt:{1}", MethodInfo.GetCurrentMethod().Name, iTemCnt));
                         string[] UpdateIDlist = new string[iTemCnt];
                         iTemCnt = 0;
+                        iCriticalUpdateCount = iRecommendedUpdateCount = iOptionUpdateCount = 0;
                         foreach (HPSAUpdate HPSAitem in updatesList)
                         {
                             Logger(string.Format("{0}:HPSAitem.PackageTitle:{1}", MethodInfo.GetCurrentMethod().Name, HPSAitem.PackageTitle));
@@ -503,8 +506,7 @@ namespace Dashboard
                                 // optional. Importance 2 or other values are not counted.
                                 if (HPSAitem.Importance == 0)// Critical
                                 {
-                                    // The counters are static and are never reset here, so each
-                                    // call adds to the totals of earlier calls within the process.
+                                    // The counters are static; each count starts them from 0.
                                     iCriticalUpdateCount++;
                                 }
                                 else if (HPSAitem.Importance == 1)// Recommended
@@ -1199,9 +1201,8 @@ namespace Dashboard
             // dtLaunchTime is set in the constructor, so this measures from construction until
             // modules are loaded.
             TimeSpan delta = DateTime.Now - dtLaunchTime;
-            // delta.Milliseconds is only the 0–999 millisecond part, not the total. For example,
-            // 2.345 s is labelled "345".
-            GAUtil.SendTiming(delta, "Launch", "FullStart", delta.Milliseconds.ToString());
+            // The label is the whole launch time in milliseconds, for example "2345" for 2.345 s.
+            GAUtil.SendTiming(delta, "Launch", "FullStart", ((long)delta.TotalMilliseconds).ToString());
             GAUtil.SetCustomDimension(6, strAllLoadedModuleForGA);
             GAUtil.SendEvent("Launch", "ModuleLoaded", "BackendProcess", 1);
 
@@ -2286,6 +2287,9 @@ namespace Dashboard
                     MethodInfo.GetCurrentMethod().Name, ex.Message));
             }
             #endregion
+            // Started only now, so the analysis worker finds the update API.
+            int iLoopCount = 123;
+            RunHPSAAnalyzebackgroundWorker.RunWorkerAsync(iLoopCount);
 
             getHPSAUpdateCounts();
             int ret = check_for_update_reg();
@@ -2301,8 +2305,8 @@ namespace Dashboard
         }
 
         /// <summary>
-        /// Blocks this worker until the service reports Running, with no timeout, then starts the
-        /// analysis worker. The counts are read in RunWorkerCompleted.
+        /// Blocks this worker until the service reports Running, with no timeout. RunWorkerCompleted
+        /// then starts the analysis worker and reads the counts.
         /// </summary>
         private void HPSAServiceStatusMonitor_BackgroundWorder_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -2312,8 +2316,6 @@ namespace Dashboard
             Logger(string.Format("{0}:WaitForStatus(ServiceControllerStatus.Running)", MethodInfo.GetCurrentMethod().Name));
             svc.WaitForStatus(ServiceControllerStatus.Running);
             Logger(string.Format("{0}:Status changed: Running", MethodInfo.GetCurrentMethod().Name));
-            int iLoopCount = 123;
-            RunHPSAAnalyzebackgroundWorker.RunWorkerAsync(iLoopCount);
             Logger(string.Format("{0}: end", MethodInfo.GetCurrentMethod().Name));
         }
 

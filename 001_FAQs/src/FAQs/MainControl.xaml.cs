@@ -62,7 +62,9 @@ namespace FAQs
             string language = CultureInfo.GetCultureInfo(GetUserDefaultUILanguage()).Name;
             // CreateSubKey opens the key, creating it if missing, so a missing key gives null here
             // rather than an exception.
-            var temp = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Settings").GetValue("Lang");
+            object temp;
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Settings"))
+                temp = key.GetValue("Lang");
             if (null != temp)
             {
                 language = temp.ToString();
@@ -171,6 +173,9 @@ namespace FAQs
                             a.Add(b);                        
                     }
                 }  
+                // The last question has no bold block after it to store it.
+                if ((q != null) && a.Count > 0)
+                    faqDic.Add(q, a);
                 // Without a note block nothing is shown at all, not even the collected questions.
                 if(note != null)
                 {

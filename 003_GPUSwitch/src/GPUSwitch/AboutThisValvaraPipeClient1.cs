@@ -85,7 +85,7 @@ namespace GPUSwitch
                     egpu.ForEach(delegate(GPU x)
                     {
 
-                        gpuSwitchList.AppendFormat("|{0}:{1}", x.ID, 1);
+                        gpuSwitchList.AppendFormat("{0}:{1}|", x.ID, 1);
                     });
                 }
             }
@@ -95,7 +95,7 @@ namespace GPUSwitch
             // The payload is the ASCII list itself, so its length follows the list rather than a
             // fixed buffer size.
             pipeData.Data = Encoding.ASCII.GetBytes(gpuSwitchList.ToString());
-            return protocol == null || protocol.Write(pipeData);
+            return protocol != null && protocol.Write(pipeData);
         }
 
         public bool GetCpuUsage()

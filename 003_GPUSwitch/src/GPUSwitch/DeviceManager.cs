@@ -368,7 +368,7 @@ namespace GPUSwitch
 				}
 
 				/// <summary>
-				/// The buffer stays allocated and is never freed. Only the last registration handle
+				/// The buffer is freed once registered. Only the last registration handle
 				/// is kept, so calling this and RegisterDisplayAdapterNotification both overwrites
 				/// the handle that unregister will release.
 				/// </summary>
@@ -390,6 +390,7 @@ namespace GPUSwitch
 						// Flag 0 means windowHandle is a window handle, so notifications arrive as
 						// WM_DEVICECHANGE messages.
 						notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, 0);
+						Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
 				}
 
 				public static void RegisterDisplayAdapterNotification(IntPtr windowHandle)
@@ -405,6 +406,7 @@ namespace GPUSwitch
 						Marshal.StructureToPtr(devBroadcastDeviceInterface, devBroadcastDeviceInterfaceBuffer, true);
 
 						notificationHandle = RegisterDeviceNotification(windowHandle, devBroadcastDeviceInterfaceBuffer, 0);
+						Marshal.FreeHGlobal(devBroadcastDeviceInterfaceBuffer);
 				}
 
 				/// <summary>

@@ -207,11 +207,10 @@ namespace GPUSwitch
 										sb.AppendLine(string.Format("Vendor: {0}", queryObj["Vendor"]));
 										sb.AppendLine(string.Format("Warnings: {0}", queryObj["Warnings"]));
 
-										// Unlike QueryTB3Vendor, this dereferences Vendor without
-										// a null check, so a device without a vendor throws
-										// NullReferenceException, which the ManagementException
-										// handler does not catch.
-										vendor = queryObj["Vendor"].ToString();
+										if (queryObj["Vendor"] != null)
+										{
+												vendor = queryObj["Vendor"].ToString();
+										}
 								}
 						}
 						catch (ManagementException e)

@@ -108,8 +108,7 @@ namespace GpuSwitchBG
         // This filesystem file watcher is for worker receive command
         private void OnChanged(object source, FileSystemEventArgs e)
         {
-            onchangedCount++;
-            if (onchangedCount >= 1)
+            if (Interlocked.Increment(ref onchangedCount) >= 1)
             {
                 onchangedTimer.Start();
             }
@@ -119,7 +118,7 @@ namespace GpuSwitchBG
         {
             if (onchangedCount > 0)
             {
-                onchangedCount--;
+                Interlocked.Decrement(ref onchangedCount);
                 return;
             }
             try
@@ -478,6 +477,7 @@ namespace GpuSwitchBG
             }
 
             var eGPU = gpuDevices.FirstOrDefault(x => x.Type == "EGPU");
+            if (eGPU == null) return;
             LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"------- Auto Swith to eGPU ({eGPU.Desc})------");
              
             this.SwitchGPU(eGPU.Desc);

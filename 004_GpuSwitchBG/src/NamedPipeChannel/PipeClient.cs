@@ -92,7 +92,14 @@ namespace NamedPipeChannel
         private void SendCallback(IAsyncResult iar)
         {
             NamedPipeClientStream blah = (NamedPipeClientStream)iar.AsyncState;
-            blah.EndWrite(iar);
+            // As in Send, a failed write is not reported.
+            try
+            {
+                blah.EndWrite(iar);
+            }
+            catch (Exception)
+            {
+            }
         }
 
 
@@ -115,8 +122,8 @@ namespace NamedPipeChannel
 
             // If we have the entire message, 
             // process the request using a consumer 
-            // callback and clear the message.
-            if (pipeClientState.PipeClient.IsMessageComplete)
+            // callback and clear the message. The empty read that ends a closed pipe raises nothing.
+            if (pipeClientState.PipeClient.IsMessageComplete && pipeClientState.Message.Length > 0)
             {
                 OnMessageReceived(new MessageReceivedEventArgs(pipeClientState.Message.ToString()));
                 // Cleared only after the handlers return, so the same builder collects the next

@@ -223,10 +223,10 @@ namespace NetworkUI
                     // system processes, services and tools never reach the list.
                     if (appName.ToLower() == "CcmExec.exe".ToLower() || appName.ToLower() == "csrss.exe" || appName.ToLower() == "userinit.exe" || appName.ToLower() == "alg.exe" || appName.ToLower() == "WebClient".ToLower() || appName.ToLower() == "wlcomm.exe"
                     || appName.ToLower() == "winlogon.exe" || appName.ToLower() == "jqs.exe" || appName.ToLower() == "lsass.exe" || appName.ToUpper() == "ADVAPI32.DLL" || appName.ToUpper() == "USER32.DLL" || appName.ToLower() == "kernel32.dll"
-                    || appName.ToLower() == "ole32.dll" || appName.ToLower() == "RPCRT4.dll".ToLower() || appName.ToLower() == "WINHTTP.dll".ToLower() || appName.ToLower() == "ntdll.dll" || appName.ToLower() == "WININET.dll" || appName.ToLower() == "WS2_32.dll"
-                    || appName.ToLower() == "Dnscache" || appName.ToLower() == "IxiaEndpoint" || appName.ToLower() == "PolicyAgent" || appName.ToLower() == "system" || appName.ToLower() == "SNMPTRAP" || appName.ToLower() == "SSDPSRV"
+                    || appName.ToLower() == "ole32.dll" || appName.ToLower() == "RPCRT4.dll".ToLower() || appName.ToLower() == "WINHTTP.dll".ToLower() || appName.ToLower() == "ntdll.dll" || appName.ToLower() == "WININET.dll".ToLower() || appName.ToLower() == "WS2_32.dll".ToLower()
+                    || appName.ToLower() == "Dnscache".ToLower() || appName.ToLower() == "IxiaEndpoint".ToLower() || appName.ToLower() == "PolicyAgent".ToLower() || appName.ToLower() == "system" || appName.ToLower() == "SNMPTRAP".ToLower() || appName.ToLower() == "SSDPSRV".ToLower()
                     || appName.ToLower() == "cimserver" || appName.ToLower() == "schedule" || appName.ToLower() == "eventlog" || appName.ToLower() == "CryptSvc".ToLower() || appName.ToUpper() == "QWAVE" || appName.ToLower() == "RpcSs".ToLower()
-                    || appName.ToLower() == "W32Time" || appName.ToLower() == "services.exe" || appName.ToLower() == "wininit.exe" || appName.ToLower() == "end" || appName.ToLower() == "taskmgr.exe"
+                    || appName.ToLower() == "W32Time".ToLower() || appName.ToLower() == "services.exe" || appName.ToLower() == "wininit.exe" || appName.ToLower() == "end" || appName.ToLower() == "taskmgr.exe"
                     || appName.ToLower() == "taskeng.exe" || appName.ToLower() == "notepad.exe" || appName.ToLower() == "mspaint.exe" || appName.ToLower() == "msvsmon.exe" || appName.ToLower() == "cmd.exe"
                     || appName.ToLower() == "wermgr.exe" || appName.ToLower() == "mmc.exe" || appName.ToLower() == "explorer.exe" || appName.ToLower() == "ChtIME.exe".ToLower() || appName.ToLower() == "runSW.exe".ToLower()
                     || appName.ToLower() == "igfxEM.exe".ToLower() || appName.ToLower() == "igfxHK.exe".ToLower() || appName.ToLower() == "igfxCUIService.exe".ToLower() || appName.ToLower() == "igfxTray.exe".ToLower()
@@ -359,10 +359,10 @@ namespace NetworkUI
             bool nwSupported = false;
 
             // Supported is unboxed straight to int, so it must be stored as a DWORD. Only 1 means
-            // supported.
+            // supported; a missing value reads as 0.
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator").CreateSubKey("Network"))
             {
-                if ((int) key.GetValue("Supported") == 1)
+                if ((int) key.GetValue("Supported", 0) == 1)
                 {
                     nwSupported = true;
                 }

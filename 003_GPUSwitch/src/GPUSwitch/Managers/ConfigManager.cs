@@ -334,18 +334,18 @@ namespace GPUSwitch.Managers
                             while (reader.ReadToFollowing("SP"))
                             {
                                 string tmpVer = reader.GetAttribute("Id");
-                                // GetAttribute returns null for a missing Id, which passes this
-                                // test; a later SP with no Id therefore overwrites strVersion with
-                                // null.
-                                if (tmpVer != string.Empty)
+                                // GetAttribute returns null for a missing Id, so an SP with no Id
+                                // is skipped like one with an empty Id.
+                                if (!string.IsNullOrEmpty(tmpVer))
                                 {
                                     strVersion = tmpVer;
                                 }
                             }
                         }
                     }
-                    catch (WebException ex)
+                    catch (Exception ex)
                     {
+                        strVersion = string.Empty;
                         LogMsg(E_LEVEL.EXCEPTION, ex.ToString());
                     }
                     LogMsg(E_LEVEL.NORMAL, "Last Sofpaq Version =" + strVersion);
@@ -380,7 +380,7 @@ namespace GPUSwitch.Managers
                             while (reader.ReadToFollowing("SP"))
                             {
                                 string tmpVer = reader.GetAttribute("Id");
-                                if (tmpVer != string.Empty)
+                                if (!string.IsNullOrEmpty(tmpVer))
                                 {
                                     strVersion = tmpVer;
                                 }
@@ -388,8 +388,9 @@ namespace GPUSwitch.Managers
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
+                    strVersion = string.Empty;
                     LogMsg(E_LEVEL.EXCEPTION, ex.ToString());
                 }
                 LogMsg(E_LEVEL.NORMAL, "Current Sofpaq Version =" + strVersion);
@@ -408,7 +409,7 @@ namespace GPUSwitch.Managers
                 try
                 {
                     // No existence check here: a missing file throws FileNotFoundException, which
-                    // the WebException handler does not catch.
+                    // the handler below logs, leaving the list empty.
                     byte[] dataArray = File.ReadAllBytes(@"d:\CrucialUpdate.xml");
                     string strDataArray = System.Text.Encoding.UTF8.GetString(dataArray);
                     // Strip to referece only id attribute from xml doc.
@@ -421,16 +422,15 @@ namespace GPUSwitch.Managers
                             string tmpVer = reader.GetAttribute("Id");
                             string tmpType = reader.GetAttribute("Type");
                             string tmpSID = reader.GetAttribute("SID");
-                            if (tmpVer != string.Empty)
+                            if (!string.IsNullOrEmpty(tmpVer))
                             {
                                 listCrucialUpdateNeed.Add(string.Format("{0}|{1}|{2}", tmpVer, tmpType, tmpSID));
-                                // Concatenating the list logs its type name, not the item.
-                                LogMsg(E_LEVEL.NORMAL, "Cruical Upate Item =" + listCrucialUpdateNeed);
+                                LogMsg(E_LEVEL.NORMAL, "Cruical Upate Item =" + listCrucialUpdateNeed[listCrucialUpdateNeed.Count - 1]);
                             }
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     LogMsg(E_LEVEL.EXCEPTION, ex.ToString());
                 }
@@ -466,17 +466,17 @@ namespace GPUSwitch.Managers
                                 string tmpVer = reader.GetAttribute("Id");
                                 string tmpType = reader.GetAttribute("Type");
                                 string tmpSID = reader.GetAttribute("SID");
-                                if (tmpVer != string.Empty)
+                                if (!string.IsNullOrEmpty(tmpVer))
                                 {
                                     CrucialUpdatedList.Add(string.Format("{0}|{1}|{2}", tmpVer, tmpType, tmpSID));
-                                    LogMsg(E_LEVEL.NORMAL, "Cruical Upate Item =" + CrucialUpdatedList);
+                                    LogMsg(E_LEVEL.NORMAL, "Cruical Upate Item =" + CrucialUpdatedList[CrucialUpdatedList.Count - 1]);
 
                                 }
                             }
                         }
                     }
                 }
-                catch (WebException ex)
+                catch (Exception ex)
                 {
                     LogMsg(E_LEVEL.EXCEPTION, ex.ToString());
                 }

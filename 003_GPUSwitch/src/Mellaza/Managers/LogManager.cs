@@ -103,9 +103,10 @@ namespace Mellaza.Managers
 			}
 			Boolean rst;
 			rst = File.Exists( FilePathName );
-			StreamWriter writer = File.AppendText( FilePathName );
+			StreamWriter writer = null;
 			try
 			{
+				writer = File.AppendText( FilePathName );
 				string s;
 				// Entries queued by earlier failed writes are flushed first, stamped with the
 				// current time rather than the time of failure.
@@ -131,7 +132,7 @@ namespace Mellaza.Managers
 			}
 			finally
 			{
-				writer.Close();
+				if (writer != null) writer.Close();
 			}
 			mutex.ReleaseMutex();
 		}

@@ -44,8 +44,6 @@ namespace Mellaza.Managers
 			get { return _Lang; }
 			set
 			{
-				value = "zh-TW";
-
 				LogManager.LogMsg( LogManager.E_LEVEL.NORMAL, string.Format( "--- start ---" ) );
 				LogManager.LogMsg( LogManager.E_LEVEL.NORMAL, string.Format( "    [IN] Lang = {0}", value ));
 				String Lang = value;

@@ -66,12 +66,12 @@ namespace Mellaza.Managers
                         }
                         else if (currentSection == section)
                         {
-                            string[] values = line.Split('=');
+                            string[] values = line.Split(new char[] { '=' }, 2);
                             // There is no break, so if a key repeats within the section the last
                             // occurrence wins.
                             if (values[0] == key)
                             {
-                                // Only the text between the first and second '=' is kept; a
+                                // All the text after the first '=' is kept; a
                                 // matching line with no '=' throws here, and the catch logs it and
                                 // returns whatever was found before.
                                 retval = values[1];

@@ -104,10 +104,11 @@ namespace Mellaza.Managers
                 return;
             }
 
-            StreamWriter Log = File.AppendText(FilePathName);
+            StreamWriter Log = null;
             
             try
             {
+                Log = File.AppendText(FilePathName);
                 // For output pending exception
                 string _msg;
                 // Errors from an earlier failed write go out first, each stamped with the current
@@ -137,7 +138,7 @@ namespace Mellaza.Managers
             }
             finally
             {
-                Log.Close();
+                if (Log != null) Log.Close();
             }
 
             mutex.ReleaseMutex();
