@@ -32,12 +32,11 @@ namespace FAQs
             {
                 InitializeComponent();
 
-                this.Loaded += MainWindow_Loaded;
+                this.Loaded += MainControl_Loaded;
             }
             catch (Exception exc)
             {                
-                string title = string.Format("{0}", "MainWindow()");
-                MessageBox.Show(exc.ToString(), title);
+                MessageBox.Show(exc.ToString(), "MainWindow()");
             }
         }
 
@@ -50,7 +49,7 @@ namespace FAQs
         /// </summary>
         static FlowDocument document = new FlowDocument();
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void MainControl_Loaded(object sender, RoutedEventArgs e)
         {
             Resources.MergedDictionaries.Add(CruiserLocalization.CruiserLocalization.Loadlanguage(MODULE_NAME));
             // The range spans the whole shared document, so Load replaces any previous content
@@ -62,12 +61,12 @@ namespace FAQs
             string language = CultureInfo.GetCultureInfo(GetUserDefaultUILanguage()).Name;
             // CreateSubKey opens the key, creating it if missing, so a missing key gives null here
             // rather than an exception.
-            object temp;
+            object langValue;
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Settings"))
-                temp = key.GetValue("Lang");
-            if (null != temp)
+                langValue = key.GetValue("Lang");
+            if (null != langValue)
             {
-                language = temp.ToString();
+                language = langValue.ToString();
             }
             // Upper-cased so the comparisons below ignore case: "de-de" and "DE-DE" both match.
             language = language.ToUpper();
@@ -187,7 +186,7 @@ namespace FAQs
 
                     // FaqID is numbered from 1 in dictionary enumeration order, which here follows
                     // insertion order because nothing is removed.
-                    int num = 1;
+                    int faqNumber = 1;
                     foreach (var b in faqDic)
                     {
                         Faq f = new Faq();
@@ -199,7 +198,7 @@ namespace FAQs
                         // are overridden: "Gotham" at 18 points.
                         f.Question.FontFamily = new System.Windows.Media.FontFamily("Gotham");
                         f.Question.FontSize = 18;
-                        f.FaqID = num.ToString();
+                        f.FaqID = faqNumber.ToString();
                         // FirstOrDefault assumes the Faq starts with at least one answer block; an
                         // empty list would throw here and be reported by the catch below.
                         f.Answer.FirstOrDefault().SiblingBlocks.Clear();
@@ -209,13 +208,13 @@ namespace FAQs
                             ans.FontFamily = new System.Windows.Media.FontFamily("Gotham Light");
                         }
                         faqPanel.Children.Add(f);
-                        num++;
+                        faqNumber++;
                     }
                 }
             }
             catch (Exception exc)
             {
-                MessageBox.Show(exc.Message.ToString());
+                MessageBox.Show(exc.Message);
             }                    
         }
         private void Hyperlink_MouseLeftButtonDown(object sender, System.Windows.Input.MouseEventArgs e)
