@@ -37,9 +37,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ParseDevcieDataRejectsAShortRecordAndConvertIDReadsInterfacePaths()
+        public void ParseDeviceDataRejectsAShortRecordAndConvertIDReadsInterfacePaths()
         {
-            Assert.ThrowsAny<IndexOutOfRangeException>(() => DeviceMgr.ParseDevcieData("ID:Desc:Bus 1:DN_STARTED"));
+            Assert.ThrowsAny<IndexOutOfRangeException>(() => DeviceMgr.ParseDeviceData("ID:Desc:Bus 1:DN_STARTED"));
             Assert.Equal(@"PCI\VEN_10DE&DEV_1F10\4&2D0E", DeviceMgr.ConvertID(@"\\?\PCI#VEN_10DE&DEV_1F10#4&2D0E#{5b45201d-f2f2-4f3b-85bb-30ff1f953599}"));
             Assert.Equal("", DeviceMgr.ConvertID(@"\\?\PCI#VEN_10DE&DEV_1F10"));
         }
@@ -69,9 +69,9 @@ namespace Tests
             using (var table = new DeviceTable(@"U:Intel(R) UHD Graphics:Bus 0:CM_PROB_DISABLED:ACPI\0", @"D:NVIDIA GeForce RTX 2070:Bus 1:CM_PROB_DISABLED:PCI\1", @"E:AMD Radeon RX Vega:Bus 61:CM_PROB_DISABLED:PCI\VEN_8086&DEV_15DA_0A66\5"))
             using (var pipe = new TestPipe())
             {
-                Assert.False(new AboutThisValvaraPipeClient1(pipe.Path).SwitchGPU("NVIDIA GeForce RTX 2070"));
+                Assert.False(new AboutThisValvaraPipeClient(pipe.Path).SwitchGPU("NVIDIA GeForce RTX 2070"));
 
-                var client = new AboutThisValvaraPipeClient1(pipe.Path);
+                var client = new AboutThisValvaraPipeClient(pipe.Path);
                 TestPipe.Connect(client);
 
                 Assert.True(client.SwitchGPU("NVIDIA GeForce RTX 2070"));
@@ -124,7 +124,7 @@ namespace Tests
         [Fact]
         public void LogManagerGoesOnWhenItsFileCannotBeOpened()
         {
-            LogsWhenTheFileCannotBeOpened(typeof(AboutThisValvaraPipeClient1));
+            LogsWhenTheFileCannotBeOpened(typeof(AboutThisValvaraPipeClient));
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace GPUSwitch
 
 		/// <summary>
 		/// Fields parsed from one '|'-separated record returned by the native EnumDevice call; see
-		/// ParseDevcieData.
+		/// ParseDeviceData.
 		/// </summary>
 		public class DeviceObject
 		{
@@ -71,7 +71,7 @@ namespace GPUSwitch
 						List<GPU> GPUDevices = new List<GPU>();
 						IntPtr dataPtr = DeviceMgr.EnumDevice("Display");
 						string display_data = Marshal.PtrToStringUni(dataPtr);
-						// An empty record from the helper reaches ParseDevcieData and throws on
+						// An empty record from the helper reaches ParseDeviceData and throws on
 						// the info[2] index, so the helper must return only well-formed records.
 						string[] devices = display_data.Split(new char[] { '|' });
 						foreach (string d in devices)
@@ -83,7 +83,7 @@ namespace GPUSwitch
 
 						foreach (string host in devices)
 						{
-								DeviceObject deviceObject = DeviceMgr.ParseDevcieData(host);
+								DeviceObject deviceObject = DeviceMgr.ParseDeviceData(host);
 								GPU device = new GPU(deviceObject);
 
 								GPUDevices.Add(device);
@@ -126,7 +126,7 @@ namespace GPUSwitch
 
 						foreach (string host in devices)
 						{
-								DeviceObject deviceObject = DeviceMgr.ParseDevcieData(host);
+								DeviceObject deviceObject = DeviceMgr.ParseDeviceData(host);
 								GPU device = new GPU(deviceObject);
 
 								GPUDevices.Add(device);
@@ -162,7 +162,7 @@ namespace GPUSwitch
 
 						foreach (string host in devices)
 						{
-								DeviceObject deviceObject = DeviceMgr.ParseDevcieData(host);
+								DeviceObject deviceObject = DeviceMgr.ParseDeviceData(host);
 								GPU device = new GPU(deviceObject);
 
 								GPUDevices.Add(device);
@@ -213,7 +213,7 @@ namespace GPUSwitch
 						foreach (string host in devices)
 						{
 								Mellaza.Managers.LogManager.LogMsg(Mellaza.Managers.LogManager.E_LEVEL.NORMAL, host);
-								DeviceObject deviceObject = DeviceMgr.ParseDevcieData(host);
+								DeviceObject deviceObject = DeviceMgr.ParseDeviceData(host);
 								GPU device = new GPU(deviceObject);
 								if (device.BusNumber == 0)
 								{
@@ -333,7 +333,7 @@ namespace GPUSwitch
 						return str;
 				}
 
-				public static DeviceObject ParseDevcieData(string deviceData)
+				public static DeviceObject ParseDeviceData(string deviceData)
 				{
 						DeviceObject device = new DeviceObject();
 						string[] info = deviceData.Split(new char[] { ':' });

@@ -526,10 +526,10 @@ namespace GPUSwitch
                 {
                     if (btn.gpuInfo.Desc == gpuSelected.gpuInfo.Desc)
                     {
-                        btn.Hightlight();
+                        btn.Highlight();
                     }
                     else
-                        btn.Unhightlight();
+                        btn.Unhighlight();
                 }
             }
 
@@ -625,7 +625,7 @@ namespace GPUSwitch
                         // The file write runs on a pool thread so the UI thread does not wait on
                         // disk.
                         Task.Factory.StartNew(() => EnabledDiscreteGPU());
-                        btn.Hightlight();
+                        btn.Highlight();
                         gpuSelected = btn;
                         GAUtil.SetCustomDimension(19, "GraphicsSwitcher");
                         GAUtil.SendEvent("GraphicsSwitcher", "GraphicsCardSelected", "MyPC", 1);
@@ -640,7 +640,7 @@ namespace GPUSwitch
                     {
                         if (btn.gpuInfo.Desc != gpuSelected.gpuInfo.Desc)
                         {
-                            btn.Unhightlight();
+                            btn.Unhighlight();
                         }   
                     }
                 }
@@ -659,7 +659,7 @@ namespace GPUSwitch
                         // Unlike EnableInternalGPUButtonOnly, this writes the button's own gpuName
                         // rather than "dGPUOnly".
                         Task.Factory.StartNew(() => SwitchGPU(btn.gpuName));
-                        btn.Hightlight();
+                        btn.Highlight();
                         gpuSelected = btn;
                         GAUtil.SetCustomDimension(19, "GraphicsSwitcher");
                         GAUtil.SendEvent("GraphicsSwitcher", "GraphicsCardSelected", "MyPC", 1);
@@ -672,7 +672,7 @@ namespace GPUSwitch
                     {
                         if (btnold.gpuInfo.Desc != gpuSelected.gpuInfo.Desc)
                         {
-                            btnold.Unhightlight();
+                            btnold.Unhighlight();
                         }
                     }
                 }
@@ -689,7 +689,7 @@ namespace GPUSwitch
                     // The external switch writes the fixed token "eGPUAuto", not the button's
                     // gpuName.
                     Task.Factory.StartNew(() => SwitchGPU("eGPUAuto"));
-                    btn.Hightlight();
+                    btn.Highlight();
                     gpuSelected = btn;
                     GAUtil.SetCustomDimension(19, "GraphicsSwitcher");
                     GAUtil.SendEvent("GraphicsSwitcher", "GraphicsCardSelected", "VALVARAAccelerator", 1);
@@ -701,7 +701,7 @@ namespace GPUSwitch
                 {
                     if (btn.gpuInfo.Desc != gpuSelected.gpuInfo.Desc)
                     {
-                        btn.Unhightlight();
+                        btn.Unhighlight();
                     }
                 }
             }
@@ -720,16 +720,16 @@ namespace GPUSwitch
                     if (btn.gpuInfo.Desc != "none" && !btn.gpuInfo.Desc.ToUpper().Contains("MICROSOFT"))
                     {
                         Task.Factory.StartNew(() => SwitchGPU(gpuName));
-                        btn.Hightlight();
+                        btn.Highlight();
                         gpuSelected = btn;
                         LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, string.Format("--- Switch to gpu {0} ----\n", btn.gpuName));
                     }
                     else
-                        btn.Unhightlight();
+                        btn.Unhighlight();
                 }
                 else
                 {
-                    btn.Unhightlight();
+                    btn.Unhighlight();
                 }
             }
         }
@@ -753,8 +753,7 @@ namespace GPUSwitch
             // written name remains.
             using (StreamWriter outputFile = new StreamWriter(CLIENT2HOST_FILE))
             {
-                string s = string.Format("dGPUOnly");
-                outputFile.Write(s);
+                outputFile.Write("dGPUOnly");
                 outputFile.Close();
             }
         }
@@ -763,8 +762,7 @@ namespace GPUSwitch
         {
             using (StreamWriter outputFile = new StreamWriter(CLIENT2HOST_FILE))
             {
-                string s = gpuName;
-                outputFile.Write(s);
+                outputFile.Write(gpuName);
                 outputFile.Close();
             }
         }

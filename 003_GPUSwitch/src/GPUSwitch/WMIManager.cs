@@ -283,7 +283,7 @@ namespace GPUSwitch
 				 *	https://msdn.microsoft.com/en-us/library/windows/desktop/aa394353(v=vs.85).aspx
 				 *  https://msdn.microsoft.com/en-us/library/ff549045(v=vs.85).aspx
 				 */
-				public static int QueryDeviceStauts(string pnpDeviceID)
+				public static int QueryDeviceStatus(string pnpDeviceID)
 				{
 						int deviceStatus = -1;
 

@@ -18,7 +18,7 @@ namespace GPUSwitch.SubControls
         bool _isHighlighted;
         private GoogleAnalyticsUtility.GAEventCommandParam param = new GAEventCommandParam();
         private static GoogleAnalyticsUtility.GABase GAUtil = new GoogleAnalyticsUtility.GABase();
-        private static Brush unhightColor = new SolidColorBrush(Color.FromArgb(255, 117, 117, 117));
+        private static Brush unhighlightColor = new SolidColorBrush(Color.FromArgb(255, 117, 117, 117));
         
         public GpuButton(GPU gpuInfo)
         {
@@ -29,7 +29,7 @@ namespace GPUSwitch.SubControls
             this.Resources.MergedDictionaries.Add(CruiserLocalization.CruiserLocalization.Loadlanguage("GPUSwitch"));
             sbReady = this.FindResource("FadeEffect") as Storyboard;
             // The fade storyboard is a shared resource, so it is bound to _applyText once here.
-            // Hightlight and Unhightlight both rely on that binding.
+            // Highlight and Unhighlight both rely on that binding.
             Storyboard.SetTarget(sbReady, _applyText);
             _gpuInfo = gpuInfo;
 
@@ -132,15 +132,15 @@ namespace GPUSwitch.SubControls
             }
         }
 
-        public void Unhightlight()
+        public void Unhighlight()
         {
             //取消动画
             sbReady.Stop();
             // Stopping the fade can leave the text visible, so opacity is reset explicitly to hide
             // it.
             _applyText.Opacity = 0;
-            _gpuDesc.Foreground = unhightColor;
-            _gpuLocate.Foreground = unhightColor;
+            _gpuDesc.Foreground = unhighlightColor;
+            _gpuLocate.Foreground = unhighlightColor;
 
             //取消遮罩
             _selectedEffect.Opacity = 0;
@@ -154,7 +154,7 @@ namespace GPUSwitch.SubControls
                 return _isHighlighted;
             }
         }
-        public void Hightlight()
+        public void Highlight()
         {
             // This guard keeps a repeat call from restarting the fade on a card that is already
             // selected.

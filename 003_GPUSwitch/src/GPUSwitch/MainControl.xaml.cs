@@ -37,7 +37,7 @@ namespace GPUSwitch
         /// <summary>
         /// Holds the requested adapter name from the switch request until Continue is pressed.
         /// </summary>
-        private static String swithGpuName;
+        private static String switchGpuName;
 
         [DllImport("kernel32.dll")]
         private static extern ushort GetUserDefaultUILanguage();
@@ -60,8 +60,7 @@ namespace GPUSwitch
             }
             catch (Exception ex)
             {
-                var message = string.Format("MainWindow()");
-                MessageBox.Show(ex.ToString(), message);
+                MessageBox.Show(ex.ToString(), "MainWindow()");
             }
 
         }
@@ -80,10 +79,7 @@ namespace GPUSwitch
             this.PageFrame.Content = new PageGPU();
 
             var regionInfo = new RegionInfo(CultureInfo.CurrentCulture.Name);
-  
-            string display_name = regionInfo.DisplayName;
 
-            
             // The region comes from the current culture, not the UI language. The analytics and
             // policy notices are hidden for DE, KR and CN.
             if (regionInfo.TwoLetterISORegionName == "DE" || regionInfo.TwoLetterISORegionName == "KR" || regionInfo.TwoLetterISORegionName == "CN")
@@ -203,11 +199,11 @@ namespace GPUSwitch
         /// Reads the static name rather than sender. The direct click and the queued call from
         /// SwitchEventNotification therefore both use the stored name.
         /// </summary>
-        private void ContinueBbutton_Click(object sender, RoutedEventArgs e)
+        private void ContinueButton_Click(object sender, RoutedEventArgs e)
         {
             GAUtil.SetCustomDimension(19, "GraphicsSwitcher");
             GAUtil.SendEvent("Popup", "Continue", "SwtichGraphicsCardWarning", 1);
-            (PageFrame.Content as PageGPU).TriggerGPUSwitch(swithGpuName);
+            (PageFrame.Content as PageGPU).TriggerGPUSwitch(switchGpuName);
             _ConfirmLayout.Visibility = System.Windows.Visibility.Hidden;
         }
 
@@ -244,12 +240,12 @@ namespace GPUSwitch
         /// </summary>
         private void SwitchEventNotification(object sender, EventArgs e)
         {
-            swithGpuName = sender as string;
+            switchGpuName = sender as string;
             // When the box is ticked, the overlay is skipped and Continue runs asynchronously.
             if (_dontRemindCheckbox.IsChecked == true)
             {
                 this.Dispatcher.BeginInvoke(
-                    new RoutedEventHandler(ContinueBbutton_Click), swithGpuName, null);
+                    new RoutedEventHandler(ContinueButton_Click), switchGpuName, null);
                 return ;
             }
 
@@ -335,11 +331,10 @@ namespace GPUSwitch
         /// <summary>
         /// Shows the data-collection notice overlay with RTF chosen by language.
         /// </summary>
-        private void Hyperlink_Click1(object sender, RoutedEventArgs e)
+        private void DataCollectionLink_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                var converter = new BrushConverter();
                 canEula.Visibility = System.Windows.Visibility.Visible;
 
 
@@ -347,7 +342,7 @@ namespace GPUSwitch
                 MemoryStream stream = null;
                 // The OS UI language is the default, and a "Lang" value in the registry overrides
                 // it.
-                string lang = System.Globalization.CultureInfo.GetCultureInfo(GetUserDefaultUILanguage()).Name.ToString();
+                string lang = System.Globalization.CultureInfo.GetCultureInfo(GetUserDefaultUILanguage()).Name;
 
                 var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator\\Settings");
                 var name = key.GetValue("Lang");

@@ -6,7 +6,7 @@ namespace GPUSwitch
     /// <summary>
     /// Each call reports success as a bool; the measured values are not returned here.
     /// </summary>
-    public interface AboutCommand1
+    public interface AboutCommand
     {
         bool GetCpuUsage();
         bool EnumDevices();
@@ -20,7 +20,7 @@ namespace GPUSwitch
     /// <summary>
     /// Numeric values are command codes and are not sequential; change none of them.
     /// </summary>
-    public enum AboutCommandID1
+    public enum AboutCommandID
     {
         COMMAND_GET_CPU_USAGE = 177,
         COMMAND_GET_CPU_Temperature = 242,

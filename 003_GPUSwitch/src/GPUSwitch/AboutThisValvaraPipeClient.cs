@@ -11,15 +11,15 @@ namespace GPUSwitch
     /// Pipe client for the background service. Each call writes one PipeData packet whose commandId
     /// tells the service what to do.
     /// </summary>
-    public class AboutThisValvaraPipeClient1 : PipeClient.PipeClientBase, AboutCommand1
+    public class AboutThisValvaraPipeClient : PipeClient.PipeClientBase, AboutCommand
     {
-        public AboutThisValvaraPipeClient1(string path)
+        public AboutThisValvaraPipeClient(string path)
            : base(path)
         {
 
         }
 
-        ~AboutThisValvaraPipeClient1()
+        ~AboutThisValvaraPipeClient()
         {
         }
 
@@ -71,7 +71,7 @@ namespace GPUSwitch
                 gpuSwitchList.AppendFormat("{0}:{1}|", selectedGPU.ID, 1);
                 // Besides being listed in the packet, the selected device is triggered directly
                 // here, before the packet is written.
-                GPUSwitch.DeviceMgr.TriggerDevice(selectedGPU.ID, 1);
+                GPUSwitch.DeviceMgr.TriggerDevice(selectedGPU.ID, DeviceMgr.DEVICE_ENABLE);
             }
 
             // Disabled EGPUs are listed only when the selected adapter is a DGPU.
@@ -101,7 +101,7 @@ namespace GPUSwitch
         public bool GetCpuUsage()
         {
             PipeData pipeData = new PipeData();
-            pipeData.commandId = 177;
+            pipeData.commandId = (int)AboutCommandID.COMMAND_GET_CPU_USAGE;
             pipeData.Data = new byte[256];
             return protocol != null && protocol.Write(pipeData);
         }
@@ -109,7 +109,7 @@ namespace GPUSwitch
         public bool GetGpuTemp()
         {
             PipeData pipeData = new PipeData();
-            pipeData.commandId = 180;
+            pipeData.commandId = (int)AboutCommandID.COMMAND_GET_GPU_Temperature;
             pipeData.Data = new byte[256];
             return protocol != null && protocol.Write(pipeData);
         }
@@ -117,7 +117,7 @@ namespace GPUSwitch
         public bool GetGpuUsage()
         {
             PipeData pipeData = new PipeData();
-            pipeData.commandId = 179;
+            pipeData.commandId = (int)AboutCommandID.COMMAND_GET_GPU_USAGE;
             pipeData.Data = new byte[256];
             return protocol != null && protocol.Write(pipeData);
         }
@@ -125,7 +125,7 @@ namespace GPUSwitch
         public bool GetMemoryUsage()
         {
             PipeData pipeData = new PipeData();
-            pipeData.commandId = 181;
+            pipeData.commandId = (int)AboutCommandID.COMMAND_GET_Memory_Load;
             pipeData.Data = new byte[256];
             return protocol != null && protocol.Write(pipeData);
         }
@@ -133,7 +133,7 @@ namespace GPUSwitch
         public bool GetNetworkSpeed()
         {
             PipeData pipeData = new PipeData();
-            pipeData.commandId = 182;
+            pipeData.commandId = (int)AboutCommandID.COMMAND_GET_Network_Speed;
             pipeData.Data = new byte[256];
             return protocol != null && protocol.Write(pipeData);
         }
