@@ -91,7 +91,7 @@ namespace GpuSwitchBG
             return _ret;
         }
 
-        public static DeviceObject ParseDevcieData(string deviceData)
+        public static DeviceObject ParseDeviceData(string deviceData)
         {
             DeviceObject _device = new DeviceObject();
 

@@ -3,7 +3,7 @@ using Mellaza.Managers;
 namespace GpuSwitchBG
 {
     /// <summary>
-    /// Plain holder filled by DeviceMgr.ParseDevcieData; ProblemCode holds a boxed int, -1 when
+    /// Plain holder filled by DeviceMgr.ParseDeviceData; ProblemCode holds a boxed int, -1 when
     /// none was reported.
     /// </summary>
     public class DeviceObject

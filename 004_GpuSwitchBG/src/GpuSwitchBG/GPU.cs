@@ -57,7 +57,7 @@ namespace GpuSwitchBG
             {
                 // Throws on an entry with fewer than five ':' fields, and the exception propagates
                 // out of EnumDevices.
-                GPU _gpu = new GPU(DeviceMgr.ParseDevcieData(_device));
+                GPU _gpu = new GPU(DeviceMgr.ParseDeviceData(_device));
                 _ret.Add(_gpu);
 
                 // Bus 0 is classed as integrated; this also catches entries whose bus field holds

@@ -53,7 +53,7 @@ namespace GpuSwitchBG
             {
                 Task.Factory.StartNew(() =>
                 {
-                    NetworkFilterDriverInsatll();
+                    NetworkFilterDriverInstall();
                     OAInvoking();
                     HPOMENBGInvoking();
                 });
@@ -163,7 +163,7 @@ namespace GpuSwitchBG
 
             Task.Factory.StartNew(() =>
             {
-                NetworkFilterDriverInsatll();
+                NetworkFilterDriverInstall();
                 //check if OA counter enabled, if enabled then invoke OA
                 HPOMENBGInvoking();
                 OAInvoking();
@@ -363,7 +363,7 @@ namespace GpuSwitchBG
             return vendor;
         }
 
-        private static void NetworkFilterDriverInsatll()
+        private static void NetworkFilterDriverInstall()
         {
             if (networkDriverInstalled)
             {
@@ -392,22 +392,22 @@ namespace GpuSwitchBG
                 if (result.Contains("not"))
                 {
                     Thread.Sleep(2000);
-                    Process proc1 = new Process();
-                    proc1.StartInfo.FileName = @"c:\windows\system32\netcfg.exe";
-                    proc1.StartInfo.Arguments = string.Format(@"/l ""{0}driver\rtf64x64.inf"" /c p /i nt_rtf64", AppDomain.CurrentDomain.BaseDirectory);
-                    proc1.StartInfo.UseShellExecute = false;
-                    proc1.StartInfo.RedirectStandardOutput = true;
-                    proc1.StartInfo.RedirectStandardError = true;
-                    proc1.StartInfo.CreateNoWindow = true;
+                    Process netcfg = new Process();
+                    netcfg.StartInfo.FileName = @"c:\windows\system32\netcfg.exe";
+                    netcfg.StartInfo.Arguments = string.Format(@"/l ""{0}driver\rtf64x64.inf"" /c p /i nt_rtf64", AppDomain.CurrentDomain.BaseDirectory);
+                    netcfg.StartInfo.UseShellExecute = false;
+                    netcfg.StartInfo.RedirectStandardOutput = true;
+                    netcfg.StartInfo.RedirectStandardError = true;
+                    netcfg.StartInfo.CreateNoWindow = true;
 
-                    proc1.Start();
+                    netcfg.Start();
 
-                    proc1.WaitForExit();
+                    netcfg.WaitForExit();
 
-                    string result1 = proc1.StandardOutput.ReadToEnd();
+                    string netcfgOutput = netcfg.StandardOutput.ReadToEnd();
                     LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"-------- Network driver installing ------");
-                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{proc1.StartInfo.Arguments}");
-                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{result1}");
+                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{netcfg.StartInfo.Arguments}");
+                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{netcfgOutput}");
                 }
                 else
                 {
@@ -428,7 +428,7 @@ namespace GpuSwitchBG
             var uma = gpuDevices.FirstOrDefault(x => x.Type == "UMA" && x.State == "CM_PROB_DISABLED");
             if (uma != null)
             {
-                DeviceMgr.TriggerDevice(uma.ID, 1);
+                DeviceMgr.TriggerDevice(uma.ID, DeviceMgr.DEVICE_ENABLE);
             }
 
             // enable dGPU/xGPU
@@ -439,7 +439,7 @@ namespace GpuSwitchBG
                 LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"------- dGPU Enabling  ------");
                 dGPUs.ForEach(x =>
                 {    
-                    DeviceMgr.TriggerDevice(x.ID, 1);
+                    DeviceMgr.TriggerDevice(x.ID, DeviceMgr.DEVICE_ENABLE);
                 });
                 gpuDevices = GPU.EnumDevices();
             }
@@ -501,7 +501,7 @@ namespace GpuSwitchBG
             var uma = gpuDevices.FirstOrDefault(x => x.Type == "UMA" && x.State == "CM_PROB_DISABLED");
             if (uma != null)
             {
-                DeviceMgr.TriggerDevice(uma.ID, 1);
+                DeviceMgr.TriggerDevice(uma.ID, DeviceMgr.DEVICE_ENABLE);
                 gpuDevices = GPU.EnumDevices();
             }
 
@@ -519,7 +519,7 @@ namespace GpuSwitchBG
                         egpus.ForEach(x =>
                         {
                             // Disabled existing egpu device first
-                            DeviceMgr.TriggerDevice(x.ID, 2);
+                            DeviceMgr.TriggerDevice(x.ID, DeviceMgr.DEVICE_DISABLE);
                         });
 
                         gpuDevices = GPU.EnumDevices();
@@ -531,7 +531,7 @@ namespace GpuSwitchBG
                 var activedGPU = gpuDevices.FirstOrDefault(x => x.Desc == gpuName);
                 if (activedGPU != null)
                 {
-                    DeviceMgr.TriggerDevice(activedGPU.ID, 1);
+                    DeviceMgr.TriggerDevice(activedGPU.ID, DeviceMgr.DEVICE_ENABLE);
                     gpuDevices = GPU.EnumDevices();
                     Thread.Sleep(200);
                 }
@@ -547,7 +547,7 @@ namespace GpuSwitchBG
                     devices.ForEach(x =>
                     {
                         // Disabled existing device first
-                        DeviceMgr.TriggerDevice(x.ID, 2);
+                        DeviceMgr.TriggerDevice(x.ID, DeviceMgr.DEVICE_DISABLE);
                     });
 
                     gpuDevices = GPU.EnumDevices();
@@ -558,7 +558,7 @@ namespace GpuSwitchBG
                 var activedGPU = gpuDevices.FirstOrDefault(x => x.Desc == gpuName);
                 if (activedGPU != null)
                 {
-                    DeviceMgr.TriggerDevice(activedGPU.ID, 1);
+                    DeviceMgr.TriggerDevice(activedGPU.ID, DeviceMgr.DEVICE_ENABLE);
                     gpuDevices = GPU.EnumDevices();
                     Thread.Sleep(200);
                 }

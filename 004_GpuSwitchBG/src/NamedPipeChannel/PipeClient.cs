@@ -91,11 +91,11 @@ namespace NamedPipeChannel
 
         private void SendCallback(IAsyncResult iar)
         {
-            NamedPipeClientStream blah = (NamedPipeClientStream)iar.AsyncState;
+            NamedPipeClientStream clientStream = (NamedPipeClientStream)iar.AsyncState;
             // As in Send, a failed write is not reported.
             try
             {
-                blah.EndWrite(iar);
+                clientStream.EndWrite(iar);
             }
             catch (Exception)
             {

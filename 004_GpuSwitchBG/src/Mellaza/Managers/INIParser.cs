@@ -82,7 +82,7 @@ namespace Mellaza.Managers
                 }
                 catch (Exception ex)
                 {
-                    LogManager.LogException($"INIParser.Read", ex);
+                    LogManager.LogException("INIParser.Read", ex);
                 }
             }
 
