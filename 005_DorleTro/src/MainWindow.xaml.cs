@@ -111,19 +111,17 @@ namespace DorleTro
             backgroundWorker.ProgressChanged += new ProgressChangedEventHandler(BackgroundWorker_ProgressChanged);
             backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWorker_RunWorkerCompleted);
 
-            int value = 123;
-
             //start the background work
             if (!backgroundWorker.IsBusy)
             {
                 Logger(string.Format("{0} Start BackgroundWorker.RunWorkerAsync", MethodBase.GetCurrentMethod().Name));
-                backgroundWorker.RunWorkerAsync(value);
+                backgroundWorker.RunWorkerAsync();
             }
 
             Logger(string.Format("{0} End", MethodBase.GetCurrentMethod().Name));
         }
 
-        private void button_Click_1(object sender, RoutedEventArgs e)
+        private void close_button_Click(object sender, RoutedEventArgs e)
         {
             Logger(string.Format("{0}: start", MethodBase.GetCurrentMethod().Name));
 
@@ -183,7 +181,7 @@ namespace DorleTro
                         Logger(string.Format("{0}:updatesList[i].PackageTitle.Trim():{1}:iCompVal:{2}", MethodBase.GetCurrentMethod().Name, updatesList[i].PackageTitle.Trim(), iCompVal));
                         if (iCompVal)
                         {
-                            Logger(string.Format("Found VALVARA Accelerator"));
+                            Logger("Found VALVARA Accelerator");
                             iCntVALVARAPackage++;
                         }
                     }
@@ -351,7 +349,7 @@ namespace DorleTro
                 }
                 else
                 {
-                    Logger(string.Format("There is no updates"));
+                    Logger("There is no updates");
                 }
             }
             catch (Exception myEx)
@@ -516,7 +514,7 @@ namespace DorleTro
                 Logger(string.Format("{0}: end", MethodBase.GetCurrentMethod().Name));
         }
 
-        private void button2_Click(object sender, RoutedEventArgs e)
+        private void tryagain_button1_Click(object sender, RoutedEventArgs e)
         {
             Logger(string.Format("{0}: start", MethodBase.GetCurrentMethod().Name));
 
@@ -553,12 +551,10 @@ namespace DorleTro
 
             // The run below starts only if the previous one has completed. The UI above is reset
             // either way.
-            int value = 123;
-
             //start the background work
             if (!backgroundWorker.IsBusy) {
                 Logger(string.Format("{0} Start BackgroundWorker.RunWorkerAsync", MethodBase.GetCurrentMethod().Name));
-                backgroundWorker.RunWorkerAsync(value);
+                backgroundWorker.RunWorkerAsync();
             }
 
                 Logger(string.Format("{0}: end", MethodBase.GetCurrentMethod().Name));
