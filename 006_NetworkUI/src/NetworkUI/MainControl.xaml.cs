@@ -61,7 +61,7 @@ namespace NetworkUI
         /// Static list shared by all instances. It gets one entry per application the service
         /// reports, and nothing here clears it.
         /// </summary>
-        public static List<tmpObj> _tmpList = new List<tmpObj>();
+        public static List<AppTraffic> _appTrafficList = new List<AppTraffic>();
 
         public MainControl()
         {
@@ -138,32 +138,32 @@ namespace NetworkUI
                 pipeClient.DataReceived += new DataReceivedEventHandler(PipeClient_DataReceived);
                 Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
-                // CreateSubKey opens the key or creates it if it is absent, so temp is not null
+                // CreateSubKey opens the key or creates it if it is absent, so networkKey is not null
                 // here.
-                RegistryKey temp = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
-                Object temObjtmpPriority = temp.GetValue("Mode");
+                RegistryKey networkKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
+                Object modeValue = networkKey.GetValue("Mode");
                 layoutMode = this;
 
                 // Mode picks the start page. A missing value is written back as 0. Values 0 and 1
                 // open PageOffAuto with true or false, and 2 opens PageCustom. Any other value
                 // leaves the frame as it was.
-                if (temObjtmpPriority == null)
+                if (modeValue == null)
                 {
-                    temp.SetValue("Mode", 0, RegistryValueKind.DWord);
-                    temp.Close();
+                    networkKey.SetValue("Mode", 0, RegistryValueKind.DWord);
+                    networkKey.Close();
                     PageFrame.Content = new PageOffAuto(pipeClient, true, this);
                 }
                 else
                 {
-                    if (Convert.ToInt32(temObjtmpPriority) == 0)
+                    if (Convert.ToInt32(modeValue) == 0)
                     {
                         PageFrame.Content = new PageOffAuto(pipeClient, true, this);
                     }
-                    else if (Convert.ToInt32(temObjtmpPriority) == 1)
+                    else if (Convert.ToInt32(modeValue) == 1)
                     {
                         PageFrame.Content = new PageOffAuto(pipeClient, false, this);
                     }
-                    else if (Convert.ToInt32(temObjtmpPriority) == 2)
+                    else if (Convert.ToInt32(modeValue) == 2)
                     {
                         PageFrame.Content = new PageCustom(pipeClient, this);
                     }
@@ -246,7 +246,7 @@ namespace NetworkUI
                         ulong order = BitConverter.ToUInt64(rc.Data, 640);
                         // Total bandwidth is the uint sum of download and upload, e.g. 300 + 200 =
                         // 500.
-                        _tmpList.Add(new tmpObj() { ItemAppName = appName, ItemDL = downloadspeed, ItemUL = uploadspeed, ItemBlk = blocked, ItemPri = priority, ItemOrder = order, ItemPath = appPath, ItemToalBandwidth = downloadspeed + uploadspeed });
+                        _appTrafficList.Add(new AppTraffic() { ItemAppName = appName, ItemDL = downloadspeed, ItemUL = uploadspeed, ItemBlk = blocked, ItemPri = priority, ItemOrder = order, ItemPath = appPath, ItemTotalBandwidth = downloadspeed + uploadspeed });
                     }
                     break;
                 case (int)NetworkCommandID.COMMAND_SET_MODE:
@@ -268,11 +268,11 @@ namespace NetworkUI
 
                         // Makes sure DualSupport exists, defaulting to 0. An existing value is
                         // left unchanged.
-                        RegistryKey temp = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
-                        object dualsupport = temp.GetValue("DualSupport");
+                        RegistryKey networkKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
+                        object dualsupport = networkKey.GetValue("DualSupport");
                         if (dualsupport == null)
                         {
-                            temp.SetValue("DualSupport", 0, RegistryValueKind.DWord);
+                            networkKey.SetValue("DualSupport", 0, RegistryValueKind.DWord);
                         }
                     }
                     break;
@@ -285,7 +285,7 @@ namespace NetworkUI
             }
         }
 
-        private void rdoSettings_CLick(object sender, RoutedEventArgs e)
+        private void rdoSettings_Click(object sender, RoutedEventArgs e)
         {
             GAUtil.SetCustomDimension(19, "NetworkBooster");
             GAUtil.SendView("/NetworkBooster");
@@ -317,35 +317,35 @@ namespace NetworkUI
         {
             // Same Mode handling as on first load. A missing value becomes 0, values 0 to 2 pick
             // the page, and any other value keeps the current page.
-            RegistryKey temp = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
+            RegistryKey networkKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\IXVEVO\VALVARA Accelerator\Network");
             layoutMode.LayoutAdvanceMode();           
 
             GAUtil.SetCustomDimension(19, "NetworkBooster");
             GAUtil.SendView("/NetworkBooster");
-            Object temObjtmpPriority = temp.GetValue("Mode");
+            Object modeValue = networkKey.GetValue("Mode");
             // Stops the settings page's static timer before its page is replaced.
             if (PageSettings.dispatcherTimer != null)
             {
                 PageSettings.dispatcherTimer.Stop();
                 PageSettings.dispatcherTimer = null;
             }
-            if (temObjtmpPriority == null)
+            if (modeValue == null)
             {
-                temp.SetValue("Mode", 0, RegistryValueKind.DWord);
-                temp.Close();
+                networkKey.SetValue("Mode", 0, RegistryValueKind.DWord);
+                networkKey.Close();
                 PageFrame.Content = new PageOffAuto(pipeClient, true, this);
             }
             else
             {
-                if (Convert.ToInt32(temObjtmpPriority) == 0)
+                if (Convert.ToInt32(modeValue) == 0)
                 {
                     PageFrame.Content = new PageOffAuto(pipeClient, true, this);
                 }
-                else if (Convert.ToInt32(temObjtmpPriority) == 1)
+                else if (Convert.ToInt32(modeValue) == 1)
                 {
                     PageFrame.Content = new PageOffAuto(pipeClient, false, this);
                 }
-                else if (Convert.ToInt32(temObjtmpPriority) == 2)
+                else if (Convert.ToInt32(modeValue) == 2)
                 {
                     PageFrame.Content = new PageCustom(pipeClient, this);
                 }

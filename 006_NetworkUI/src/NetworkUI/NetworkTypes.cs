@@ -22,13 +22,13 @@ namespace NetworkUI
     /// <summary>
     /// One application as the service reports it (see MainControl.PipeClient_DataReceived).
     /// </summary>
-    public class tmpObj
+    public class AppTraffic
     {
         public string ItemAppName { get; set; }
         public string ItemPath { get; set; }
         public uint ItemDL { get; set; }
         public uint ItemUL { get; set; }
-        public uint ItemToalBandwidth { get; set; }
+        public uint ItemTotalBandwidth { get; set; }
         public uint ItemPri { get; set; }
         public uint ItemBlk { get; set; }
         public ulong ItemOrder { get; set; }

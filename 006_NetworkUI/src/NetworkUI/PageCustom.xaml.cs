@@ -49,14 +49,14 @@ namespace NetworkUI
             if (e.RemovedItems.Count > 0)
             {
                 var box = (ComboBox)sender;
-                pipeClient.SetPriority(((tmpObj)box.DataContext).ItemOrder, box.SelectedIndex);
+                pipeClient.SetPriority(((AppTraffic)box.DataContext).ItemOrder, box.SelectedIndex);
             }
         }
 
         private void Blocked_Click(object sender, RoutedEventArgs e)
         {
             var box = (CheckBox)sender;
-            pipeClient.SetBlocked(((tmpObj)box.DataContext).ItemOrder, box.IsChecked == true ? 1 : 0);
+            pipeClient.SetBlocked(((AppTraffic)box.DataContext).ItemOrder, box.IsChecked == true ? 1 : 0);
         }
     }
 }

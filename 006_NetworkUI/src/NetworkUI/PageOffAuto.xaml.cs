@@ -68,10 +68,10 @@ namespace NetworkUI
             var refresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             refresh.Tick += delegate
             {
-                List<tmpObj> received = Interlocked.Exchange(ref MainControl._tmpList, new List<tmpObj>());
+                List<AppTraffic> received = Interlocked.Exchange(ref MainControl._appTrafficList, new List<AppTraffic>());
                 if (received.Count > 0)
                 {
-                    list.ItemsSource = received.GroupBy(x => x.ItemOrder).Select(g => g.Last()).OrderByDescending(x => x.ItemToalBandwidth).ToList();
+                    list.ItemsSource = received.GroupBy(x => x.ItemOrder).Select(g => g.Last()).OrderByDescending(x => x.ItemTotalBandwidth).ToList();
                 }
             };
             refresh.Start();

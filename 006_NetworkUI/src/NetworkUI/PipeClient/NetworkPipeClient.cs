@@ -46,9 +46,7 @@ namespace NetworkUI.PipeClient
             // follows this rule.
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;                
+                return protocol.Write(data);
             }
 
             return false;
@@ -64,9 +62,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
@@ -93,9 +89,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
@@ -122,9 +116,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
@@ -140,9 +132,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
@@ -177,9 +167,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
@@ -195,9 +183,7 @@ namespace NetworkUI.PipeClient
 
             if (protocol != null)
             {
-                bool ret = protocol.Write(data);
-
-                return ret;
+                return protocol.Write(data);
             }
 
             return false;
