@@ -136,7 +136,7 @@ namespace Dashboard
             Activated += MainWindow_Activated;
 
             RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator\\GPU Switcher");
-            // Clears the GPU list left from a previous session, so GASendGraphcisSwitcherView
+            // Clears the GPU list left from a previous session, so GASendGraphicsSwitcherView
             // reports "None" until the switcher writes a fresh value.
             if (myKey_Switch.GetValue("gpusName") != null)
             {
@@ -149,20 +149,20 @@ namespace Dashboard
         private void LinkToHPSupport()
         {
             Hyperlink hyperlink = null;
-            Run run_1 = null;
-            Run run_2 = null;
+            Run runBeforeLink = null;
+            Run runAfterLink = null;
             // The link text comes from resources, not from GpuHelpText itself.
-            Run run_3 = new Run(this.Resources["LangAppShellGSErrorHelpPage"].ToString());
+            Run runLink = new Run(this.Resources["LangAppShellGSErrorHelpPage"].ToString());
 
             // Splits the help text at each "00" marker. The text before the first marker goes
             // before the link, and the text after it goes after the link. With no marker,
-            // link_split has one element and run_2 stays null.
+            // link_split has one element and runAfterLink stays null.
             string[] link_split = GpuHelpText.Text.Replace("00","|").Split('|');
-            run_1 = new Run(link_split[0]);
+            runBeforeLink = new Run(link_split[0]);
             if (link_split.Count() > 1)
-                run_2 = new Run(link_split[1]);
+                runAfterLink = new Run(link_split[1]);
 
-            hyperlink = new Hyperlink(run_3)
+            hyperlink = new Hyperlink(runLink)
             {
                 NavigateUri = new Uri("http://support.example/go/accelerator-help")
             };
@@ -170,10 +170,10 @@ namespace Dashboard
             hyperlink.RequestNavigate += hyperlink_RequestNavigate;
 
             GpuHelpText.Inlines.Clear();
-            GpuHelpText.Inlines.Add(run_1);
+            GpuHelpText.Inlines.Add(runBeforeLink);
             GpuHelpText.Inlines.Add(hyperlink);
-            if (run_2 != null)
-                GpuHelpText.Inlines.Add(run_2);
+            if (runAfterLink != null)
+                GpuHelpText.Inlines.Add(runAfterLink);
         }
 
         private void hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
@@ -1043,7 +1043,7 @@ namespace Dashboard
                                         BindingFlags.Instance | BindingFlags.CreateInstance,
                                         null, null, null);
 
-                                    refDLLInstanceEvent.theEvent = new EventHandler(GpuModulelNotificaiton);
+                                    refDLLInstanceEvent.theEvent = new EventHandler(GpuModuleNotification);
 
                                 }
                                 #endregion
@@ -1097,7 +1097,7 @@ namespace Dashboard
                                 {
                                     newModuleButton.module_label.Content = this.Resources["LangAppShellFAQsModuleButtonString"].ToString();
                                 }
-                                BitmapImage Image = (BitmapImage)refDLLInstance.getModuleLogoImage();
+                                BitmapImage Image = refDLLInstance.getModuleLogoImage();
                                 if (Image != null)
                                 {
                                     newModuleButton.module_image.Source = Image;
@@ -1298,7 +1298,7 @@ namespace Dashboard
                         {
                             if (ListDashboardInterface[iDB].moduleName == ModuleName)
                             {
-                                hlImage = (BitmapImage)ListDashboardInterface[iDB].getModuleLogoImage2();
+                                hlImage = ListDashboardInterface[iDB].getModuleLogoImage2();
                             }
                         }
                         if (hlImage != null)
@@ -1355,7 +1355,7 @@ namespace Dashboard
             Logger(string.Format("{0} - end", MethodInfo.GetCurrentMethod().Name));
         }
 
-        private void fade_out_splashscreen_completed(object sendor, EventArgs e)
+        private void fade_out_splashscreen_completed(object sender, EventArgs e)
         {
             Logger(string.Format("{0} - start", MethodInfo.GetCurrentMethod().Name));
             bWaitforSplashScreen = false;
@@ -1386,7 +1386,7 @@ namespace Dashboard
             Logger(string.Format("{0} - end", MethodInfo.GetCurrentMethod().Name));
         }
 
-        private void fade_in_splashscreen_completed(object sendor, EventArgs e)
+        private void fade_in_splashscreen_completed(object sender, EventArgs e)
         {
             Logger(string.Format("{0} - start", MethodInfo.GetCurrentMethod().Name));
             bWaitforSplashScreen = false;
@@ -1553,7 +1553,7 @@ namespace Dashboard
         }
 
         private static GABase GAUtil = new GABase();
-        private void GASendGraphcisSwitcherView()
+        private void GASendGraphicsSwitcherView()
         {
             #region Send GPU Info.
             RegistryKey myKey_Switch = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\IXVEVO\\VALVARA Accelerator\\GPU Switcher");
@@ -1598,7 +1598,7 @@ namespace Dashboard
                 #region // ver 3.0.0.10
                 if (ModuleName == "GraphicsSwitcher")
                 {
-                    GASendGraphcisSwitcherView();
+                    GASendGraphicsSwitcherView();
                 }
                 else if (ModuleName == "NetworkBooster")
                 {
@@ -1697,7 +1697,7 @@ namespace Dashboard
         /// Toggles the side bar between 112 and 288 wide. The page margin and logo width follow at
         /// width − 32 (80 or 256), all over 100 ms.
         /// </summary>
-        private void button1_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void ResizeGridButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Logger(string.Format("{0} - start", MethodInfo.GetCurrentMethod().Name));
             try
@@ -1707,14 +1707,14 @@ namespace Dashboard
                 // expanded state.
                 if (ButtonGrid1.Width == ExpandWidth)
                 {
-                    RotateTransform rotateTransform2 = new RotateTransform(0);
-                    ExpandButtonimage.RenderTransform = rotateTransform2;
+                    RotateTransform rotateTransform = new RotateTransform(0);
+                    ExpandButtonimage.RenderTransform = rotateTransform;
                     ExpandWidth = 112;
                 }
                 else
                 {
-                    RotateTransform rotateTransform2 = new RotateTransform(180);
-                    ExpandButtonimage.RenderTransform = rotateTransform2;
+                    RotateTransform rotateTransform = new RotateTransform(180);
+                    ExpandButtonimage.RenderTransform = rotateTransform;
                     ExpandWidth = 288;
                 }
 
@@ -1779,15 +1779,15 @@ namespace Dashboard
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             Logger(string.Format("{0} - start", MethodInfo.GetCurrentMethod().Name));
-            double factor = NativeCodeLibrary.NativeCodeLib1.GetSystemDPI();
+            double factor = NativeCodeLibrary.NativeCodeLib.GetSystemDPI();
 
 
             HwndSource hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             hwndSource.AddHook(WndProc);
             System.Drawing.Rectangle resolution = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
             System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-            int XResolution = NativeCodeLibrary.NativeCodeLib1.GetPhysicalScreenResolutionWidth();
-            int YResolution = NativeCodeLibrary.NativeCodeLib1.GetPhysicalScreenResolutionHeight();
+            int XResolution = NativeCodeLibrary.NativeCodeLib.GetPhysicalScreenResolutionWidth();
+            int YResolution = NativeCodeLibrary.NativeCodeLib.GetPhysicalScreenResolutionHeight();
             Logger(string.Format("dpiFactory:{0} graphics.DpiX:{1} M11:{2} Width:{3} Height:{4} resolution.Width{5} resolution.Height{6} XRes{7} YRes{8} cppDPI:{9}",
                                     0, graphics.DpiX, hwndSource.CompositionTarget.TransformFromDevice.M11,
                                     Application.Current.MainWindow.Width, Application.Current.MainWindow.Height,
@@ -1873,7 +1873,7 @@ namespace Dashboard
 
                 HPSAServiceStatusMonitorbackgroundWorker.WorkerReportsProgress = false;
                 HPSAServiceStatusMonitorbackgroundWorker.DoWork +=
-                        new DoWorkEventHandler(HPSAServiceStatusMonitor_BackgroundWorder_DoWork);
+                        new DoWorkEventHandler(HPSAServiceStatusMonitor_BackgroundWorker_DoWork);
                 HPSAServiceStatusMonitorbackgroundWorker.ProgressChanged +=
                         new ProgressChangedEventHandler(HPSAServiceStatusMonitor_BackgroundWorker_ProgressChanged);
                 HPSAServiceStatusMonitorbackgroundWorker.RunWorkerCompleted +=
@@ -2097,9 +2097,9 @@ namespace Dashboard
 
 
             HwndSource hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
-            double factor = NativeCodeLibrary.NativeCodeLib1.GetSystemDPI();
-            int XResolution = NativeCodeLibrary.NativeCodeLib1.GetPhysicalScreenResolutionWidth();
-            int YResolution = NativeCodeLibrary.NativeCodeLib1.GetPhysicalScreenResolutionHeight();
+            double factor = NativeCodeLibrary.NativeCodeLib.GetSystemDPI();
+            int XResolution = NativeCodeLibrary.NativeCodeLib.GetPhysicalScreenResolutionWidth();
+            int YResolution = NativeCodeLibrary.NativeCodeLib.GetPhysicalScreenResolutionHeight();
             // Ratio of the width Screen reports to the physical width. For example, 1920 / 3840 =
             // 0.5.
             m_scaleFactor = (resolution.Width) / (double)XResolution;
@@ -2308,7 +2308,7 @@ namespace Dashboard
         /// Blocks this worker until the service reports Running, with no timeout. RunWorkerCompleted
         /// then starts the analysis worker and reads the counts.
         /// </summary>
-        private void HPSAServiceStatusMonitor_BackgroundWorder_DoWork(object sender, DoWorkEventArgs e)
+        private void HPSAServiceStatusMonitor_BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             Logger(string.Format("{0}: start", MethodInfo.GetCurrentMethod().Name));
             ServiceController svc = new ServiceController();
@@ -2378,7 +2378,7 @@ namespace Dashboard
         /// The title-bar X only hides the window and drops it from the taskbar. The process keeps
         /// running until a module sends ExitFromSysTray.
         /// </summary>
-        private void button1_Click_1(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
             this.Visibility = Visibility.Hidden;
@@ -2415,10 +2415,10 @@ namespace Dashboard
             Close();
         }
 
-        private void fade_out_HPSAUnavailableBlackCoverGrid_complete(object sendor, EventArgs e)
+        private void fade_out_HPSAUnavailableBlackCoverGrid_complete(object sender, EventArgs e)
         {
             HPSAUnavailableBlackCoverGrid.Visibility = Visibility.Hidden;
-            GASendGraphcisSwitcherView();
+            GASendGraphicsSwitcherView();
         }
 
         /// <summary>
@@ -2430,7 +2430,7 @@ namespace Dashboard
             GAUtil.SendView("/InstallHPSAPopup");
             GAUtil.SetCustomDimension(19, "Update");
             GAUtil.SendEvent("HPSA", "DismissClicked", "/InstallHPSAClientPopup", 0);
-            GASendGraphcisSwitcherView();
+            GASendGraphicsSwitcherView();
             Storyboard HPSAUnavailableBlackCoverGridStoryboard = new Storyboard();
             // Create a DoubleAnimation to fade out the cover grid
             DoubleAnimation HPSAUnavailableBlackCoverGridDAnimation =
@@ -2478,7 +2478,7 @@ namespace Dashboard
 
         }
 
-        private void fade_out_HPSAUpdateNotifyBlackCoverGrid_complete(object sendor, EventArgs e)
+        private void fade_out_HPSAUpdateNotifyBlackCoverGrid_complete(object sender, EventArgs e)
         {
             HPSAUpdateNotifyBlackCoverGrid.Visibility = Visibility.Hidden;
         }
@@ -2515,13 +2515,13 @@ namespace Dashboard
             ExpandButtonimage.Opacity = 1;
         }
 
-        private void checkBox_Checked_1(object sender, RoutedEventArgs e)
+        private void EULACheckBox_Checked(object sender, RoutedEventArgs e)
         {
             button2.IsEnabled = true;
             button2.Foreground = new SolidColorBrush(Colors.Black);
         }
 
-        private void checkBox_Unchecked_1(object sender, RoutedEventArgs e)
+        private void EULACheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             button2.IsEnabled = false;
             button2.Foreground = new SolidColorBrush(Colors.Gray);
@@ -2530,7 +2530,7 @@ namespace Dashboard
         /// <summary>
         /// The Continue button is enabled only while checkBox is ticked. Agreement is stored as 1.
         /// </summary>
-        private void button2_Click(object sender, RoutedEventArgs e)
+        private void EULAContinueButton_Click(object sender, RoutedEventArgs e)
         {
             RegistryKey myKey_settings = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\HP\\VALVARA Accelerator\\Settings");
             myKey_settings.SetValue("EULAAgreeChecked", 1);
@@ -2543,7 +2543,7 @@ namespace Dashboard
         /// The sender carries a string command from a module. ExitFromSysTray closes the app, and
         /// out/in show or hide the GPU error overlay. Any other string is ignored.
         /// </summary>
-        private void GpuModulelNotificaiton(object sender, EventArgs e)
+        private void GpuModuleNotification(object sender, EventArgs e)
         {
             string message = @sender as string;
             if (message == "ExitFromSysTray")
@@ -2591,7 +2591,7 @@ namespace Dashboard
                 WelcomeState2.Fill.Opacity = 0;
                 WelcomeState3.Fill.Opacity = 0;
                 WelcomeState4.Fill.Opacity = 0;
-                WelcomeHightlight.Visibility = Visibility.Hidden;
+                WelcomeHighlight.Visibility = Visibility.Hidden;
                 GAUtil.SendView("/Welcome_1");
                 return;
             }
@@ -2610,7 +2610,7 @@ namespace Dashboard
                 WelcomeState2.Fill.Opacity = 100;
                 WelcomeState3.Fill.Opacity = 0;
                 WelcomeState4.Fill.Opacity = 0;
-                WelcomeHightlight.Visibility = Visibility.Hidden;
+                WelcomeHighlight.Visibility = Visibility.Hidden;
                 GAUtil.SendView("/Welcome_2");
                 return;
             }
@@ -2629,7 +2629,7 @@ namespace Dashboard
                 WelcomeState2.Fill.Opacity = 0;
                 WelcomeState3.Fill.Opacity = 100;
                 WelcomeState4.Fill.Opacity = 0;
-                WelcomeHightlight.Visibility = Visibility.Hidden;
+                WelcomeHighlight.Visibility = Visibility.Hidden;
                 GAUtil.SendView("/Welcome_3");
                 return;
             }
@@ -2649,7 +2649,7 @@ namespace Dashboard
                 WelcomeState2.Fill.Opacity = 0;
                 WelcomeState3.Fill.Opacity = 0;
                 WelcomeState4.Fill.Opacity = 100;
-                WelcomeHightlight.Visibility = Visibility.Visible;
+                WelcomeHighlight.Visibility = Visibility.Visible;
                 GAUtil.SendView("/Welcome_4");
                 return;
             }
@@ -2701,7 +2701,7 @@ namespace Dashboard
                     WelcomeConfirmBtn.Visibility = Visibility.Visible;
                     WelcomeState3.Fill.Opacity = 0;
                     WelcomeState4.Fill.Opacity = 100;
-                    WelcomeHightlight.Visibility = Visibility.Visible;
+                    WelcomeHighlight.Visibility = Visibility.Visible;
                     GAUtil.SendView("/Welcome_4");
                     return;
                 }
@@ -2721,7 +2721,7 @@ namespace Dashboard
                     WelcomeConfirmBtn.Visibility = Visibility.Hidden;
                     WelcomeState4.Fill.Opacity = 0;
                     WelcomeState3.Fill.Opacity = 100;
-                    WelcomeHightlight.Visibility = Visibility.Hidden;
+                    WelcomeHighlight.Visibility = Visibility.Hidden;
                     GAUtil.SendView("/Welcome_3");
                     return;
                 }
@@ -2766,7 +2766,7 @@ namespace Dashboard
             myKey_settings.Dispose();
             WelcomeScreenGrid.Visibility = Visibility.Hidden;
             GAUtil.SendEvent("WindowsButton", "GotItClicked", "/Welcome_4", 0);
-            GASendGraphcisSwitcherView();
+            GASendGraphicsSwitcherView();
         }
     }
 }

@@ -6,7 +6,7 @@ namespace NativeCodeLibrary
     /// <summary>
     /// The display's DPI and physical size, from the screen's device context.
     /// </summary>
-    public static class NativeCodeLib1
+    public static class NativeCodeLib
     {
         private const int LOGPIXELSX = 88;
         private const int DESKTOPVERTRES = 117;
