@@ -429,7 +429,7 @@ namespace GPUSwitch
         /// </summary>
         private void UpdateUI(bool forceHiding = false)
         {
-            LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, string.Format("--- UpdateUI ----\n"));
+            LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, "--- UpdateUI ----\n");
 
             _gpuPanel.Children.Clear();
             sbAutoSwith.Visibility = System.Windows.Visibility.Visible;

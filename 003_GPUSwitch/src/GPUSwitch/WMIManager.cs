@@ -30,9 +30,9 @@ namespace GPUSwitch
 								// If several controllers match, the last non-null DAC type wins.
 								foreach (ManagementObject queryObj in searcher.Get())
 								{
-										sb.AppendLine(string.Format("-----------------------------------"));
-										sb.AppendLine(string.Format("Win32_VideoController instance"));
-										sb.AppendLine(string.Format("-----------------------------------"));
+										sb.AppendLine("-----------------------------------");
+										sb.AppendLine("Win32_VideoController instance");
+										sb.AppendLine("-----------------------------------");
 										sb.AppendLine(string.Format("AdapterDACType: {0}", queryObj["AdapterDACType"]));
 										// The builder is never cleared, so each later log call
 										// repeats every earlier instance block.
@@ -87,9 +87,9 @@ namespace GPUSwitch
 								// logs nothing.
 								foreach (ManagementObject queryObj in searcher.Get())
 								{
-										sb.AppendLine(string.Format("-----------------------------------"));
-										sb.AppendLine(string.Format("Device instance                       "));
-										sb.AppendLine(string.Format("-----------------------------------"));
+										sb.AppendLine("-----------------------------------");
+										sb.AppendLine("Device instance                       ");
+										sb.AppendLine("-----------------------------------");
 										sb.AppendLine(string.Format("ComputerName: {0}", queryObj["ComputerName"]));
 										sb.AppendLine(string.Format("ControllerId: {0}", queryObj["ControllerId"]));
 										sb.AppendLine(string.Format("DevicePower: {0}", queryObj["DevicePower"]));
@@ -139,9 +139,9 @@ namespace GPUSwitch
 
 								foreach (ManagementObject queryObj in searcher.Get())
 								{
-										sb.AppendLine(string.Format("-----------------------------------"));
-										sb.AppendLine(string.Format("Device instance                       "));
-										sb.AppendLine(string.Format("-----------------------------------"));
+										sb.AppendLine("-----------------------------------");
+										sb.AppendLine("Device instance                       ");
+										sb.AppendLine("-----------------------------------");
 										sb.AppendLine(string.Format("ComputerName: {0}", queryObj["ComputerName"]));
 										sb.AppendLine(string.Format("ControllerId: {0}", queryObj["ControllerId"]));
 										sb.AppendLine(string.Format("DevicePower: {0}", queryObj["DevicePower"]));
@@ -188,9 +188,9 @@ namespace GPUSwitch
 
 								foreach (ManagementObject queryObj in searcher.Get())
 								{
-										sb.AppendLine(string.Format("-----------------------------------"));
-										sb.AppendLine(string.Format("Device instance                       "));
-										sb.AppendLine(string.Format("-----------------------------------"));
+										sb.AppendLine("-----------------------------------");
+										sb.AppendLine("Device instance                       ");
+										sb.AppendLine("-----------------------------------");
 										sb.AppendLine(string.Format("ComputerName: {0}", queryObj["ComputerName"]));
 										sb.AppendLine(string.Format("ControllerId: {0}", queryObj["ControllerId"]));
 										sb.AppendLine(string.Format("DevicePower: {0}", queryObj["DevicePower"]));

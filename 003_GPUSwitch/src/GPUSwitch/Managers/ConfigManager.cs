@@ -256,10 +256,10 @@ namespace GPUSwitch.Managers
             {
                 try
                 {
-                    TaskSchedulerClass sht = new TaskSchedulerClass();
-                    sht.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    ITaskFolder ff = sht.GetFolder(@"\");
-                    IRegisteredTaskCollection collection = ff.GetTasks(0);
+                    TaskSchedulerClass scheduler = new TaskSchedulerClass();
+                    scheduler.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    ITaskFolder rootFolder = scheduler.GetFolder(@"\");
+                    IRegisteredTaskCollection collection = rootFolder.GetTasks(0);
                     foreach (IRegisteredTask task in collection)
                     {
                         // Any state other than Disabled, including Unknown, Queued, Ready or
@@ -286,10 +286,10 @@ namespace GPUSwitch.Managers
             {
                 try
                 {
-                    TaskSchedulerClass sht = new TaskSchedulerClass();
-                    sht.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                    ITaskFolder ff = sht.GetFolder(@"\");
-                    IRegisteredTaskCollection collection = ff.GetTasks(0);
+                    TaskSchedulerClass scheduler = new TaskSchedulerClass();
+                    scheduler.Connect(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    ITaskFolder rootFolder = scheduler.GetFolder(@"\");
+                    IRegisteredTaskCollection collection = rootFolder.GetTasks(0);
                     System.Console.WriteLine(collection.Count);
                     foreach (IRegisteredTask task in collection)
                     {

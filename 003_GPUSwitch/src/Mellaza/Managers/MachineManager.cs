@@ -152,7 +152,7 @@ namespace Mellaza.Managers
             }
             catch (Exception Ex)
             {
-                LogManager.LogException(string.Format("MachineManager.QuerySystemID"), Ex);
+                LogManager.LogException("MachineManager.QuerySystemID", Ex);
                 return "";
             }
         }
@@ -246,7 +246,7 @@ namespace Mellaza.Managers
             }
             catch (Exception Ex)
             {
-                LogManager.LogException(string.Format("MachineManager.QueryOddDrive"), Ex);
+                LogManager.LogException("MachineManager.QueryOddDrive", Ex);
                 return null;
             }
         }

@@ -33,7 +33,7 @@ namespace Mellaza.Managers
             }
             catch (Exception Ex)
             {
-                LogManager.LogException(string.Format("ResourceManager.GetBitmapImage"), Ex);
+                LogManager.LogException("ResourceManager.GetBitmapImage", Ex);
             }
             return null;
         }

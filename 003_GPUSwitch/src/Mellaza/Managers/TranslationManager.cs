@@ -66,7 +66,7 @@ namespace Mellaza.Managers
 				}
 				catch (Exception Ex)
 				{
-					LogManager.LogException(string.Format("TranslationManager.Lang"), Ex);
+					LogManager.LogException("TranslationManager.Lang", Ex);
 					// Unrecognized culture names fall back to "en-us".
 					Lang = "en-us";
 					LogManager.LogMsg( LogManager.E_LEVEL.NORMAL, string.Format( "    [SET] Lang = {0}", Lang));
@@ -135,7 +135,7 @@ namespace Mellaza.Managers
 						catch (Exception Ex)
 						{
 							LogManager.LogMsg(LogManager.E_LEVEL.EXCEPTION, string.Format("Line {0} - {1}", i, Ex.Message));
-							LogManager.LogException(string.Format("TranslationManager.ReadIniFile"), Ex);
+							LogManager.LogException("TranslationManager.ReadIniFile", Ex);
 						}
 
 						line = "";
@@ -187,7 +187,7 @@ namespace Mellaza.Managers
 				{
 					// index is zero-based.
 					LogManager.LogMsg( LogManager.E_LEVEL.EXCEPTION, string.Format("Line {0} - {1}", index, Ex.Message));
-					LogManager.LogException(string.Format("TranslationManager.ReadIniFile"), Ex);
+					LogManager.LogException("TranslationManager.ReadIniFile", Ex);
 				}
 
 			}
