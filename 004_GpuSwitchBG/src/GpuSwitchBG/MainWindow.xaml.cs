@@ -240,9 +240,9 @@ namespace GpuSwitchBG
 
                 foreach (ManagementObject mo in mos.Get())
                 {
-                    sb.AppendLine($"-----------------------------------");
-                    sb.AppendLine($"Device instance                       ");
-                    sb.AppendLine($"-----------------------------------");
+                    sb.AppendLine("-----------------------------------");
+                    sb.AppendLine("Device instance                       ");
+                    sb.AppendLine("-----------------------------------");
                     sb.AppendLine($"ComputerName: {mo["ComputerName"]}");
                     sb.AppendLine($"ControllerId: {mo["ControllerId"]}");
                     sb.AppendLine($"DevicePower: {mo["DevicePower"]}");
@@ -285,9 +285,9 @@ namespace GpuSwitchBG
 
                 foreach (ManagementObject mo in mos.Get())
                 {
-                    sb.AppendLine($"-----------------------------------");
-                    sb.AppendLine($"Device instance                       ");
-                    sb.AppendLine($"-----------------------------------");
+                    sb.AppendLine("-----------------------------------");
+                    sb.AppendLine("Device instance                       ");
+                    sb.AppendLine("-----------------------------------");
                     sb.AppendLine($"ComputerName: {mo["ComputerName"]}");
                     sb.AppendLine($"ControllerId: {mo["ControllerId"]}");
                     sb.AppendLine($"DevicePower: {mo["DevicePower"]}");
@@ -330,9 +330,9 @@ namespace GpuSwitchBG
 
                 foreach (ManagementObject mo in mos.Get())
                 {
-                    sb.AppendLine($"-----------------------------------");
-                    sb.AppendLine($"Device instance                       ");
-                    sb.AppendLine($"-----------------------------------");
+                    sb.AppendLine("-----------------------------------");
+                    sb.AppendLine("Device instance                       ");
+                    sb.AppendLine("-----------------------------------");
                     sb.AppendLine($"ComputerName: {mo["ComputerName"]}");
                     sb.AppendLine($"ControllerId: {mo["ControllerId"]}");
                     sb.AppendLine($"DevicePower: {mo["DevicePower"]}");
@@ -405,7 +405,7 @@ namespace GpuSwitchBG
                     netcfg.WaitForExit();
 
                     string netcfgOutput = netcfg.StandardOutput.ReadToEnd();
-                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"-------- Network driver installing ------");
+                    LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, "-------- Network driver installing ------");
                     LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{netcfg.StartInfo.Arguments}");
                     LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"{netcfgOutput}");
                 }
@@ -436,7 +436,7 @@ namespace GpuSwitchBG
             var dGPUs = gpuDevices.Where(x => x.Type == "DGPU" && x.State == "CM_PROB_DISABLED").ToList();
             if (dGPUs != null)
             {
-                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"------- dGPU Enabling  ------");
+                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, "------- dGPU Enabling  ------");
                 dGPUs.ForEach(x =>
                 {    
                     DeviceMgr.TriggerDevice(x.ID, DeviceMgr.DEVICE_ENABLE);
@@ -508,7 +508,7 @@ namespace GpuSwitchBG
             // if iGPU can't found, then force single gpu mode, please
             if (gpuDevices.FirstOrDefault(x => x.Type == "UMA") == null)
             {
-                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"Info, No iGPU detected");
+                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, "Info, No iGPU detected");
 
                 if (gpuDevices.FirstOrDefault(x => x.Type == "EGPU" && x.Desc == gpuName) == null)
                 {
@@ -538,7 +538,7 @@ namespace GpuSwitchBG
             }
             else
             {
-                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, $"Info, iGPU detected");
+                LogManager.LogMsg(LogManager.E_LEVEL.NORMAL, "Info, iGPU detected");
 
                 // Disabled other gpus
                 var devices = gpuDevices.Where(x => x.Type != "UMA").ToList();

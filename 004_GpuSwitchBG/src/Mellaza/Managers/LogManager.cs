@@ -67,7 +67,7 @@ namespace Mellaza.Managers
                     FilePathName = "";
                     // The mutex is re-entrant for its owning thread, so this nested LogMsg does
                     // not block; with the path empty it returns without writing.
-                    LogException(string.Format("LogManager.LogManager"), ex);
+                    LogException("LogManager.LogManager", ex);
                 }
             }
             mutex.ReleaseMutex();
